@@ -31,7 +31,7 @@ public static class SevenZipWorker
     {
         if (!Path.IsPathFullyQualified(source) || !Path.IsPathFullyQualified(output) || File.Exists(output) || Directory.Exists(output)) throw new InvalidDataException();
         using var sourceStream = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read); if (sourceStream.Length > MaximumBytes) throw new InvalidDataException();
-        using var archive = SevenZipArchive.OpenArchive(sourceStream, new ReaderOptions { LeaveStreamOpen = true, LookForHeader = false });
+        using var archive = SevenZipArchive.Open(sourceStream, new ReaderOptions { LeaveStreamOpen = true, LookForHeader = false });
         var entries = archive.Entries.Cast<SevenZipArchiveEntry>().Take(10001).ToArray(); if (entries.Length is < 1 or > 10000) throw new InvalidDataException();
         // The full name and type list is validated before any byte is written, so a bad entry
         // aborts with an empty output.

@@ -55,7 +55,7 @@ public sealed class DocumentEdgeService
         var (width,height)=options.Corners.Validate((int)image.Width,(int)image.Height);progress(25);token.ThrowIfCancellationRequested();
         // Alpha is flattened onto white and virtual pixels are white so areas outside the source
         // fill white instead of transparent or edge-smeared.
-        image.BackgroundColor=MagickColors.White;image.Alpha(AlphaOption.Remove);image.Alpha(AlphaOption.Off);image.VirtualPixelMethod=VirtualPixelMethod.White;
+        image.BackgroundColor=MagickColors.White;image.Alpha(AlphaAction.Remove);image.Alpha(AlphaAction.Off);image.VirtualPixelMethod=VirtualPixelMethod.White;
         var points=options.Corners.Points;
         // Az ImageMagick Perspective a koordinátákat forrás→cél párokban várja:
         // valós dokumentumsarok → kért kimeneti téglalap sarka.

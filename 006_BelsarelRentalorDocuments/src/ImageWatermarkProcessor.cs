@@ -29,7 +29,7 @@ public sealed class ImageWatermarkProcessor(IFileProcessor? imageProcessor = nul
         // The size limit is checked on the open stream before parsing.
         if (sourceStream.Length > 200L * 1024 * 1024) throw new UserOperationException("A PDF legfeljebb 200 MB lehet.");
         using PdfDocument source = OpenSource(sourceStream);
-        PdfSharpProcessor.ValidateSource(source);
+        Belsarel.Rentalor.Pdf.PdfSharpProcessor.ValidateSource(source);
         if (source.PageCount > 2000) throw new UserOperationException("Legfeljebb 2000 oldal támogatott.");
         foreach (PdfPage page in source.Pages)
         {

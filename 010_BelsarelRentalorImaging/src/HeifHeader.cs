@@ -10,6 +10,7 @@ namespace Belsarel.Rentalor.Imaging;
 /// </summary>
 internal readonly record struct HeifHeader(HeifKind Kind, bool Sequence)
 {
+    public static HeifHeader Read(Stream stream) => throw new NotImplementedException();
     public static void ValidateDepth(Stream stream)
     {
         void RejectDepth() =>

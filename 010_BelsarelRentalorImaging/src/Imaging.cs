@@ -124,7 +124,7 @@ public sealed class ScanImageProcessor : IFileProcessor
         token.ThrowIfCancellationRequested(); normalized.Position = 0; progress(25); using var image = new MagickImage(normalized, MagickFormat.Png);
         // Transparency is flattened onto white first, so despeckle and contrast work on opaque
         // pixels and transparent areas come out as paper white.
-        image.BackgroundColor = MagickColors.White; image.Alpha(AlphaOption.Remove); image.Alpha(AlphaOption.Off);
+        image.BackgroundColor = MagickColors.White; image.Alpha(AlphaAction.Remove); image.Alpha(AlphaAction.Off);
         if ((ulong)image.Width * image.Height > 40_000_000UL) throw new UserOperationException("A kép legfeljebb 40 megapixeles lehet.");
         switch (id)
         {

@@ -86,11 +86,11 @@ public sealed class MediaInspectionService
 
         // The demuxer is forced from the extension with "-f" rather than left to content sniffing,
         // so only the listed containers are ever parsed.
-        Core.Engines.ProcessRequest request = new("ffprobe.exe",
+        Core.Engines.ProcessRequest request = new(Path.Combine(directory, "ffprobe.exe"),
         [
             "-hide_banner", "-nostdin", "-v", "error", "-probesize", MediaSafetyLimits.ProbeSize, "-analyzeduration", "+1800000000",
             "-f", demuxer, "-print_format", "json=c=1", "-show_format", "-show_streams", "-i", "pipe:0",
-        ], directory, OutputLimit, 16 * 1024);
+        ], TimeSpan.FromMinutes(1), directory, OutputLimit, StandardErrorLineLimit: 16 * 1024);
         // The verified, already-open handle is fed to the tool as standard input ("pipe:0"), so
         // the tool reads exactly the file that was checked and never opens a path itself.
         request = request with { StandardInput = locked };
@@ -100,16 +100,16 @@ public sealed class MediaInspectionService
         // Limit flags and raw lengths are both checked, so an oversized report is refused even if
         // the runner did not flag it; 32 KiB here is larger than the 16 KiB error cap passed in
         // the request.
-        if (result.OutputLimitExceeded || result.ErrorLimitExceeded || result.Output.Length > OutputLimit ||
-            result.Error.Length > 32 * 1024)
+        if (result.StandardOutputTruncated || result.StandardErrorTruncated || result.StandardOutput.Length > OutputLimit ||
+            result.StandardError.Length > 32 * 1024)
             throw new UserOperationException("A médiainformáció terjedelme biztonsági korlátot lépte túl.");
-        if (result.ExitCode != 0 || string.IsNullOrWhiteSpace(result.Output))
+        if (result.ExitCode != 0 || string.IsNullOrWhiteSpace(result.StandardOutput))
         {
             LocalCommandLog.Write(result, "media-inspection");
             throw new UserOperationException("A médiafájl nem olvasható biztonságosan, vagy nem formátumazonosítható.");
         }
 
-        return Parse(sourcePath, expected.Length, result.Output);
+        return Parse(sourcePath, expected.Length, result.StandardOutput);
     }
 
     /// <summary>
@@ -226,4 +226,5 @@ public sealed class MediaInspectionService
         double value = top / bottom;
         return double.IsFinite(value) && value > 0 && value <= 1_000_000 ? value : null;
     }
+    internal static JsonDocument? ParseInspection(string json) => throw new NotImplementedException();
 }

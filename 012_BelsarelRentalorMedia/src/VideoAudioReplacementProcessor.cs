@@ -82,7 +82,7 @@ public sealed class VideoAudioReplacementProcessor(string? engineDirectory = nul
             arguments.AddRange(["-f",options.Format==MediaFormat.Mkv?"matroska":options.Format.ToString().ToLowerInvariant(),encoded]);
             double lastProgress=10;
             ProcessResult result=await runner.RunAsync(new(executable,arguments.AsReadOnly(),TimeSpan.FromHours(24),
-                OutputLineReceived:line=>{if(line.StartsWith("out_time_us=",StringComparison.Ordinal)&&long.TryParse(line.AsSpan("out_time_us=".Length),out long measured)){double value=Math.Clamp(10+83*measured/1_000_000.0/estimate,10,93);if(value>lastProgress){lastProgress=value;progress(value);}}}),cancellationToken).ConfigureAwait(false);
+                StandardOutputLine:line=>{if(line.StartsWith("out_time_us=",StringComparison.Ordinal)&&long.TryParse(line.AsSpan("out_time_us=".Length),out long measured)){double value=Math.Clamp(10+83*measured/1_000_000.0/estimate,10,93);if(value>lastProgress){lastProgress=value;progress(value);}}}),cancellationToken).ConfigureAwait(false);
             if(result.ExitCode!=0||!File.Exists(encoded)||new FileInfo(encoded).Length<=0)throw new UserOperationException("A hangsávcsere nem sikerült. Ellenőrizd a videót, az új hangot és a választott formátumot.");
             cancellationToken.ThrowIfCancellationRequested();
             progress(95);
@@ -115,7 +115,7 @@ public sealed class VideoAudioReplacementProcessor(string? engineDirectory = nul
         arguments.AddRange(["-i",source,"-map","0:"+streamIndex,"-an","-sn","-dn","-vf","setpts=PTS-STARTPTS","-f","null","-"]);
         long measured=0;double last=0;
         ProcessResult result=await runner.RunAsync(new(executable,arguments,TimeSpan.FromHours(24),
-            OutputLineReceived:line=>{if(line.StartsWith("out_time_us=",StringComparison.Ordinal)&&long.TryParse(line.AsSpan("out_time_us=".Length),out long value)){measured=Math.Max(measured,value);double normalized=Math.Clamp(9*value/1_000_000.0/estimate,0,9);if(normalized>last){last=normalized;progress(normalized);}}}),token).ConfigureAwait(false);
+            StandardOutputLine:line=>{if(line.StartsWith("out_time_us=",StringComparison.Ordinal)&&long.TryParse(line.AsSpan("out_time_us=".Length),out long value)){measured=Math.Max(measured,value);double normalized=Math.Clamp(9*value/1_000_000.0/estimate,0,9);if(normalized>last){last=normalized;progress(normalized);}}}),token).ConfigureAwait(false);
         if(result.ExitCode!=0||measured<=0)throw new UserOperationException("A videósáv hosszmérése nem sikerült.");
         return measured/1_000_000.0;
     }

@@ -13,6 +13,7 @@ public sealed class YtDlpEngine
     private readonly string executable;
     private readonly string? deno;
     private readonly Func<ProcessRequest, CancellationToken, Task<ProcessResult>> run;
+    public YtDlpEngine(string executablePath, string? denoPath = null) : this(executablePath, new ProcessRunner().RunAsync, denoPath) { }
     public YtDlpEngine(string executablePath, Func<ProcessRequest, CancellationToken, Task<ProcessResult>> runner, string? denoPath = null)
     {
         // Normalised to a full path so that runtime verification, the working directory and the
@@ -93,7 +94,7 @@ public sealed class YtDlpEngine
         arguments.AddRange(["--skip-download", "--dump-single-json", "--", url]);
         // The 4 MiB output cap equals the length limit in ParseMetadata, so untruncated output
         // always passes that check.
-        ProcessRequest request = new(executable, arguments, TimeSpan.FromSeconds(45), Path.GetDirectoryName(executable), MaximumOutputBytes: 4_194_304);
+        ProcessRequest request = new(executable, arguments, TimeSpan.FromSeconds(45), Path.GetDirectoryName(executable), StandardOutputLimitBytes: 4_194_304);
         ProcessResult result = await RunIsolatedAsync(request, token).ConfigureAwait(false);
         // Exactly one retry, after 750 ms, and only when stderr matches a transient network or
         // server error. Any other failure is reported at once.

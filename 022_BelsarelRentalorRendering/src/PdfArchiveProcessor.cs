@@ -43,9 +43,9 @@ public sealed class PdfArchiveProcessor : IDocumentProcessor
         Directory.CreateDirectory(rasterDirectory);
         try
         {
-            await new WindowsPdfRenderer().RenderAsync(sourcePaths[0], rasterDirectory, new PdfRasterOptions { Dpi = 150, Format = ImageOutputFormat.Png }, p => progress(p * 0.65), token).ConfigureAwait(false);
+            await new PdfiumPdfRenderer().RenderAsync(sourcePaths[0], rasterDirectory, new PdfRasterOptions { Dpi = 150, Format = ImageOutputFormat.Png }, p => progress(p * 0.65), token).ConfigureAwait(false);
             using var output = new PdfSharp.Pdf.PdfDocument();
-            output.SetPdfA1b();
+            output.SetPdfA();
             for (var index = 0; index < dimensions.Count; ++index)
             {
                 token.ThrowIfCancellationRequested();

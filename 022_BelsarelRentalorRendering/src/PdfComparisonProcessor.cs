@@ -41,7 +41,7 @@ public sealed class PdfComparisonProcessor : IDocumentProcessor
         Directory.CreateDirectory(firstDirectory); Directory.CreateDirectory(secondDirectory);
         try
         {
-            var renderer = new WindowsPdfRenderer();
+            var renderer = new PdfiumPdfRenderer();
             // Progress runs from 0 to 30 for the first render, 30 to 60 for the second, and 60 to
             // 95 for the page comparison.
             await renderer.RenderAsync(sourcePaths[0], firstDirectory, new PdfRasterOptions { Dpi = 72 }, p => progress(p * 0.30), token);

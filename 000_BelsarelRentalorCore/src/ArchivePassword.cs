@@ -1,0 +1,6 @@
+namespace Belsarel.Rentalor.Core;
+
+public sealed class ArchivePassword
+{
+    public byte[] Encode() => throw new NotImplementedException();
+}

@@ -1,0 +1,3 @@
+namespace Belsarel.Rentalor.Core.Engines;
+
+public sealed record EngineAvailability(bool IsAvailable, string? Version, string? Message);

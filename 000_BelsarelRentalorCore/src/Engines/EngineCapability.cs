@@ -1,0 +1,3 @@
+namespace Belsarel.Rentalor.Core.Engines;
+
+public sealed record EngineCapability(string Id, string DisplayName, IReadOnlyList<string> Operations);

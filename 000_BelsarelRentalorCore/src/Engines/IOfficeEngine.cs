@@ -1,0 +1,3 @@
+namespace Belsarel.Rentalor.Core.Engines;
+
+public interface IOfficeEngine : IToolEngine { }

@@ -1,0 +1,3 @@
+namespace Belsarel.Rentalor.Core;
+
+public enum PdfImageOrientation { Auto, Portrait, Landscape }

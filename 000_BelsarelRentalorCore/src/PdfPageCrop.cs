@@ -1,0 +1,3 @@
+namespace Belsarel.Rentalor.Core;
+
+public sealed record PdfPageCrop;

@@ -1,0 +1,3 @@
+namespace Belsarel.Rentalor.Core;
+
+public enum PdfSplitMode { Ranges, EachPage, Pages = EachPage, EveryPage = EachPage }

@@ -1,0 +1,5 @@
+using Belsarel.Rentalor.Core;
+
+namespace Belsarel.Rentalor.Diagnostics;
+
+public enum InternetProbeConclusion { ExpectedResponse, NoUsableResponse, UnexpectedResponse }

@@ -1,0 +1,5 @@
+using Belsarel.Rentalor.Core;
+
+namespace Belsarel.Rentalor.Diagnostics;
+
+public enum InternetProbeState { Passed, Failed, TimedOut, Redirected, HttpError, UnexpectedResponse }

@@ -1,0 +1,5 @@
+using Belsarel.Rentalor.Core;
+
+namespace Belsarel.Rentalor.FileAnalysis;
+
+public enum FolderEntryStatus { Identical, Different, LeftOnly, RightOnly, TypeMismatch }

@@ -1,0 +1,5 @@
+using Belsarel.Rentalor.Core;
+
+namespace Belsarel.Rentalor.FileRenaming;
+
+public enum RenameAction { Unchanged, Rename, Skip }

@@ -1,0 +1,5 @@
+using Belsarel.Rentalor.Core;
+
+namespace Belsarel.Rentalor.FileRenaming;
+
+public sealed record RenameLocation(string OriginalPath, string TargetPath, string CurrentPath);

@@ -1,0 +1,5 @@
+using Belsarel.Rentalor.Core;
+
+namespace Belsarel.Rentalor.FileRenaming;
+
+public sealed record RenamePreviewRow(string OldFullPath, string? NewFullPath, RenameAction Action, FileSnapshot? Snapshot, IReadOnlyList<string> Errors);
