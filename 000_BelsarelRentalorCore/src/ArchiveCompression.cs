@@ -1,3 +1,3 @@
 namespace Belsarel.Rentalor.Core;
 
-public enum ArchiveCompression { Optimal, Fast, Maximum, SpeedOptimized = Fast, SizeOptimized = Maximum }
+public enum ArchiveCompression { Optimal, Fast, Maximum }

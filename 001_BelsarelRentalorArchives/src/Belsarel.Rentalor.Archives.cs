@@ -45,7 +45,7 @@ public sealed class ZipArchiveProcessor : IArchiveProcessor
                 // Names are compared ignoring case, so "A.txt" and "a.txt" can't both be added.
                 // They would overwrite each other when unpacked on a case-insensitive file system.
                 foreach (string source in paths) { string name = Path.GetFileName(source); ValidateName(name); if (!names.Add(name)) throw new UserOperationException("Azonos nevű fájlok nem kerülhetnek egy ZIP-be."); }
-                var level = options.Compression switch { ArchiveCompression.SpeedOptimized => CompressionLevel.Fastest, ArchiveCompression.SizeOptimized => CompressionLevel.SmallestSize, _ => CompressionLevel.Optimal };
+                var level = options.Compression switch { ArchiveCompression.Fast => CompressionLevel.Fastest, ArchiveCompression.Maximum => CompressionLevel.SmallestSize, _ => CompressionLevel.Optimal };
                 // The output is disposed outside the try block, so the file handle is closed
                 // before the archive is moved or deleted. The first error is kept and rethrown
                 // with its original stack.

@@ -77,9 +77,9 @@ public sealed class SevenZipArchiveProcessor(string workerExecutablePath, string
 
     private async Task ExtractWorkerAsync(string source, string output, CancellationToken token)
     {
-        // Extraction runs in a separate process with a 1 GiB memory cap and a 5-minute limit, so
+        // Extraction runs in a separate process with a 1 GiB memory cap and a 5-minute limit, started by the "GO" line, so
         // an archive that exhausts resources only kills the worker.
-        var process = new ProcessRunner(); var result = await process.RunAsync(new ProcessRequest(Path.GetFullPath(workerPath), ["--7z-worker", source, output], TimeSpan.FromMinutes(5), AppContext.BaseDirectory, MemoryLimit: 1024L * 1024 * 1024), token);
+        var process = new ProcessRunner(); var result = await process.RunAsync(new ProcessRequest(Path.GetFullPath(workerPath), ["--7z-worker", source, output], TimeSpan.FromMinutes(5), AppContext.BaseDirectory, MemoryLimit: 1024L * 1024 * 1024) { StandardInput = new MemoryStream("GO\n"u8.ToArray()) }, token);
         if (result.ExitCode != 0 || !Directory.Exists(output)) throw new UserOperationException("A 7Z ellenőrzése vagy kibontása nem sikerült. Sérült, titkosított, túl nagy vagy nem biztonságos archívum.");
     }
 }
