@@ -19,8 +19,8 @@ public sealed record PdfOptions
     public string? Password { get; init; }
     public PdfImageOrientation ImageOrientation { get; init; }
     public double ImageMarginMm { get; init; }
-    public int WatermarkOpacity { get; init; }
-    public int WatermarkScalePercent { get; init; }
+    public int WatermarkOpacity { get; init; } = 30;
+    public int WatermarkScalePercent { get; init; } = 50;
     public string? WatermarkImagePath { get; init; }
     public ExcelStudioPlan? ExcelStudioPlan { get; init; }
     public PdfStudioPlan? StudioPlan { get; init; }

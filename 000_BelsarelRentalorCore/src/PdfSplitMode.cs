@@ -1,3 +1,4 @@
 namespace Belsarel.Rentalor.Core;
 
-public enum PdfSplitMode { Ranges, EachPage, Pages = EachPage, EveryPage = EachPage }
+/// <summary>How pdf.split groups the pages: one file per page, or one file per range listed in PdfOptions.Pages.</summary>
+public enum PdfSplitMode { EveryPage, Ranges }

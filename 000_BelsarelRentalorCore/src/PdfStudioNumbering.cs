@@ -1,3 +1,4 @@
 namespace Belsarel.Rentalor.Core;
 
-public sealed record PdfStudioNumbering;
+/// <summary>Page numbers stamped at the bottom centre of every composed page, the first page getting Start.</summary>
+public sealed record PdfStudioNumbering(int Start = 1);

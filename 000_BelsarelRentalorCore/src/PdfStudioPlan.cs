@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace Belsarel.Rentalor.Core;
 
 public sealed record PdfStudioPlan
@@ -9,6 +11,13 @@ public sealed record PdfStudioPlan
         SourceSha256s = sourceSha256s.ToArray(); Pages = pages.ToArray(); Numbering = numbering; ContentEdits = contentEdits?.ToArray() ?? [];
         LogicalSourceIndices = logicalSourceIndices ?? []; LogicalSourceSha256s = logicalSourceSha256s ?? [];
     }
+
+    /// <summary>The same, with the property types, for reading a plan from JSON (absent lists are empty).</summary>
+    [JsonConstructor]
+    public PdfStudioPlan(IReadOnlyList<string>? sourceSha256s, IReadOnlyList<PdfStudioPage>? pages, PdfStudioNumbering? numbering,
+        IReadOnlyList<PdfContentEditPlan>? contentEdits, IReadOnlyList<int>? logicalSourceIndices, IReadOnlyList<string>? logicalSourceSha256s)
+        : this(sourceSha256s ?? [], (IEnumerable<PdfStudioPage>?)pages ?? [], numbering, contentEdits, logicalSourceIndices, logicalSourceSha256s) { }
+
     public IReadOnlyList<string> SourceSha256s { get; }
     public IReadOnlyList<PdfStudioPage> Pages { get; }
     public PdfStudioNumbering? Numbering { get; }

@@ -41,7 +41,7 @@ internal static class PdfPreservingOperations
             for (var index = 0; index < groups.Count; index++)
             {
                 token.ThrowIfCancellationRequested();
-                var file = options.SplitMode == PdfSplitMode.Pages ? $"oldal_{index + 1:D4}.pdf" : $"resz_{index + 1:D4}.pdf";
+                var file = options.SplitMode == PdfSplitMode.EveryPage ? $"oldal_{index + 1:D4}.pdf" : $"resz_{index + 1:D4}.pdf";
                 // Each plan names the source by its digest and refers to it as index 0.
                 var plan = new PdfStudioPlan([sourceDigest], groups[index].Select(page => new PdfStudioPage(0, page)));
                 var captured = index;

@@ -61,8 +61,9 @@ public sealed class PdfSharpProcessor() : IDocumentProcessor, IPdfEngine, IToolE
         // enforced by PdfPreservingOperations.
         if (toolId is "pdf.split" or "pdf.compress" or "pdf.compress_target")
         {
-            return await PdfPreservingOperations.ProcessAsync(toolId, sourcePaths, temporaryOutput,
-                options, progress, cancellationToken);
+            try { return await PdfPreservingOperations.ProcessAsync(toolId, sourcePaths, temporaryOutput,
+                options, progress, cancellationToken); }
+            catch (PdfReaderException) { throw new UserOperationException("A PDF sérült, titkosított vagy nem támogatott. Válassz érvényes, titkosítás nélküli PDF-et."); }
         }
         if (toolId == "pdf.metadata")
         {
@@ -236,7 +237,7 @@ public sealed class PdfSharpProcessor() : IDocumentProcessor, IPdfEngine, IToolE
                     }
                     // The four-digit zero padding keeps file names in page order when sorted
                     // alphabetically, up to 9999 parts.
-                    var name = options.SplitMode == PdfSplitMode.EachPage
+                    var name = options.SplitMode == PdfSplitMode.EveryPage
                         ? $"oldal_{partIndex + 1:D4}.pdf"
                         : $"resz_{partIndex + 1:D4}.pdf";
                     SaveAndValidate(part, Path.Combine(temporaryOutput, name), parts[partIndex].Length, cancellationToken);

@@ -2,9 +2,10 @@ using Belsarel.Rentalor.Core;
 
 namespace Belsarel.Rentalor.Pdf;
 
-internal sealed class PdfStudioSourceLease : IDisposable
+/// <summary>The PDF tools' name for the shared source lease: a file held open for reading, or a folder held in place.</summary>
+internal sealed class PdfStudioSourceLease(string path, bool directory) : IDisposable
 {
-    public PdfStudioSourceLease(string path, bool directory) => throw new NotImplementedException();
-    public FileStream Stream => throw new NotImplementedException();
-    public void Dispose() => throw new NotImplementedException();
+    private readonly VerifiedSourceLease lease = new(path, directory);
+    public FileStream Stream => lease.Stream;
+    public void Dispose() => lease.Dispose();
 }

@@ -1,0 +1,20 @@
+using Belsarel.Rentalor.Core.Engines;
+using Belsarel.Rentalor.Extraction;
+using Belsarel.Rentalor.Pdf;
+
+namespace Belsarel.Rentalor.App;
+
+internal static partial class Program
+{
+    static partial void JoinPdf()
+    {
+        // First, ahead of the PDFium page engine that also claims pdf.merge/split/reorder/rotate (with a studio plan);
+        // the composer goes last, behind the editable studio that hands pdf.studio/pdf.edit on to it.
+        Processors.Insert(0, new PdfSharpProcessor());
+        Processors.Add(new PdfStudioProcessor());
+        Processors.Add(new PdfImageExtractionProcessor());
+        Verbs["pdf-metadata"] = (a, t) => Task.FromResult<object?>(PdfSharpProcessor.ReadMetadata(a[0]));
+        Verbs["engines"] = async (a, t) => await Task.WhenAll(Processors.OfType<IToolEngine>()
+            .Select(async engine => new { engine.Capability, Availability = await engine.GetAvailabilityAsync(t) }));
+    }
+}
