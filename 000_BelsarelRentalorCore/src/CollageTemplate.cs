@@ -1,3 +1,4 @@
 namespace Belsarel.Rentalor.Core;
 
-public enum CollageTemplate { Grid, FilmStrip }
+/// <summary>Grid: even cells. FilmStrip: one row of frames. Polaroid: tilted cards with a caption strip.</summary>
+public enum CollageTemplate { Grid, FilmStrip, Polaroid }

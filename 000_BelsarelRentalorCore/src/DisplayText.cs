@@ -2,6 +2,6 @@ namespace Belsarel.Rentalor.Core;
 
 public static class DisplayText
 {
-    public static string PathTooLong() => throw new NotImplementedException();
-    public static string PathOperationUnavailable() => throw new NotImplementedException();
+    public static string PathTooLong() => "A fájl elérési útja túl hosszú.";
+    public static string PathOperationUnavailable() => "A fájl nem érhető el. Ellenőrizd, hogy létezik-e, és nem zárolja-e más program.";
 }

@@ -1,3 +1,3 @@
 namespace Belsarel.Rentalor.Core;
 
-public enum ImageOutputFormat { Png, Jpeg, Bmp, Tiff, Gif, Ico, Webp, WebpLossy, Avif }
+public enum ImageOutputFormat { Png, Jpeg, Bmp, Tiff, Gif, Ico, Webp, Avif }

@@ -1,3 +1,4 @@
 namespace Belsarel.Rentalor.Core;
 
-public enum MediaFormat { Mp4, Mov, Mkv, WebM, Webm = WebM, Mp3, M4a, Aac, Adts, Opus, Ogg, Wav, Flac }
+/// <summary>Media output formats; the lower-case name is also the file extension. Aac is raw AAC in an ADTS stream.</summary>
+public enum MediaFormat { Mp4, Mov, Mkv, Webm, Mp3, M4a, Aac, Opus, Ogg, Wav, Flac }

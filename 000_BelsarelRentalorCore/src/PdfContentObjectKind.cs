@@ -1,3 +1,4 @@
 namespace Belsarel.Rentalor.Core;
 
-public enum PdfContentObjectKind { Text = 1, Path = 2, Image = 3, Shading = 4, Form = 5 }
+/// <summary>The kind of an editable page object, with PDFium's page-object type numbers.</summary>
+public enum PdfContentObjectKind { Text = 1, Image = 3 }

@@ -115,8 +115,8 @@ public sealed class PdfOfficeConversionProcessor : IDocumentProcessor
 			// The plan must carry the hash of the exact bytes used for the preview. Otherwise the
 			// edited rows could be applied to a table that has since changed.
 			ValidateStudioPlan(plan, bytes);
-			// The null-forgiving access relies on ValidateStudioPlan, which has already failed
-			// when TableSelection is null.
+			// The null-forgiving accesses rely on ValidateStudioPlan, which has already failed
+			// when TableSelection or EditedRows is null.
 			PdfTableSelection selection = plan.TableSelection!;
 			ExtractedPage selected = FilterRegion(
 				ReadPages(bytes, false, progress, token, selection.PageIndex).Single(),
@@ -373,7 +373,7 @@ public sealed class PdfOfficeConversionProcessor : IDocumentProcessor
 
 	private static void ValidateStudioPlan(ExcelStudioPlan plan, byte[] sourceBytes)
 	{
-		if (plan.Mode != ExcelStudioMode.PdfTable || plan.TableSelection is null)
+		if (plan.Mode != ExcelStudioMode.PdfTable || plan.TableSelection is null || plan.EditedRows is null)
 			Fail("A PDF → Excel stúdióterv érvénytelen.");
 		ValidateSelection(plan.TableSelection);
 		string actual = Convert.ToHexString(
@@ -449,7 +449,7 @@ public sealed class PdfOfficeConversionProcessor : IDocumentProcessor
 
 	private static void ValidateWordSource(PdfSharp.Pdf.PdfDocument document)
 	{
-		PdfStudioProcessor.ValidateSource(document, true);
+		PdfStudioProcessor.ValidateSource(document, false);
 		// By operator precedence this is /Crypt, or /Standard together with both /O and /U keys.
 		if (document.Internals.GetAllObjects().OfType<PdfDictionary>().Any(dictionary =>
 			HasFilter(dictionary, "/Crypt") || HasFilter(dictionary, "/Standard")

@@ -1,5 +1,3 @@
-using Belsarel.Rentalor.Core;
-
 namespace Belsarel.Rentalor.Diagnostics;
 
 public enum InternetProbeConclusion { ExpectedResponse, NoUsableResponse, UnexpectedResponse }

@@ -1,5 +1,3 @@
-using Belsarel.Rentalor.Core;
-
 namespace Belsarel.Rentalor.Diagnostics;
 
 public enum InternetProbeState { Passed, Failed, TimedOut, Redirected, HttpError, UnexpectedResponse }

@@ -46,7 +46,7 @@ public sealed class DocumentEdgeService
         GuardBytes(lease.Stream);
         // The hash covers the file bytes held by the lease, so any edit since analysis aborts
         // before decoding.
-        if(options.SourceSha256 is not null&&!Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(lease.Stream,token)).Equals(options.SourceSha256,StringComparison.Ordinal))throw new UserOperationException("A forrás megváltozott a sarokjelölés óta. Válaszd ki újra a képet.");
+        if(options.SourceSha256 is not null&&!Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(lease.Stream,token)).Equals(options.SourceSha256,StringComparison.OrdinalIgnoreCase))throw new UserOperationException("A forrás megváltozott a sarokjelölés óta. Válaszd ki újra a képet.");
         using var normalized=await Normalize(sourcePath,token);
         using var image=new MagickImage(normalized,MagickFormat.Png);
         // Width and height are compared too, so corner coordinates are only applied to the image

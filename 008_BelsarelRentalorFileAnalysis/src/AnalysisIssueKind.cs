@@ -1,5 +1,4 @@
-using Belsarel.Rentalor.Core;
-
 namespace Belsarel.Rentalor.FileAnalysis;
 
-public enum AnalysisIssueKind { AccessDenied, PathTooLong, ReparsePoint, IoError, LimitReached }
+/// <summary>Why an entry is missing from a report: it could not be read, or an AnalysisOptions limit stopped the walk.</summary>
+public enum AnalysisIssueKind { AccessDenied, IoError, LimitReached }

@@ -1,5 +1,4 @@
-using Belsarel.Rentalor.Core;
-
 namespace Belsarel.Rentalor.FileAnalysis;
 
-public enum FolderEntryStatus { Identical, Different, LeftOnly, RightOnly, TypeMismatch }
+/// <summary>How one relative path compares between the two trees; LeftOnly and RightOnly leave the other side's length null.</summary>
+public enum FolderEntryStatus { Identical, Different, LeftOnly, RightOnly }

@@ -1,5 +1,3 @@
-using Belsarel.Rentalor.Core;
-
 namespace Belsarel.Rentalor.FileRenaming;
 
-public enum RenameAction { Unchanged, Rename, Skip }
+public enum RenameAction { Unchanged, Rename }

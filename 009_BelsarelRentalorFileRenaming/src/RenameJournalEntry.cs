@@ -1,5 +1,3 @@
-using Belsarel.Rentalor.Core;
-
 namespace Belsarel.Rentalor.FileRenaming;
 
 public sealed record RenameJournalEntry(string OriginalPath, string TargetPath, string TemporaryPath, FileSnapshot Snapshot);

@@ -1,5 +1,3 @@
-using Belsarel.Rentalor.Core;
-
 namespace Belsarel.Rentalor.FileRenaming;
 
 public sealed record RenameLocation(string OriginalPath, string TargetPath, string CurrentPath);

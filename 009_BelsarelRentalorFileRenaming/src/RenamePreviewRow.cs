@@ -1,5 +1,3 @@
-using Belsarel.Rentalor.Core;
-
 namespace Belsarel.Rentalor.FileRenaming;
 
 public sealed record RenamePreviewRow(string OldFullPath, string? NewFullPath, RenameAction Action, FileSnapshot? Snapshot, IReadOnlyList<string> Errors);

@@ -1,5 +1,3 @@
-using Belsarel.Rentalor.Core;
-
 namespace Belsarel.Rentalor.FileRenaming;
 
 public sealed record RenameProgress(int Completed, int Total, string Stage);

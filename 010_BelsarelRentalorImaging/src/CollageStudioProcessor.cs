@@ -230,9 +230,9 @@ public sealed class CollageStudioProcessor : IImageGroupProcessor
         {
             var subtitle = Text(plan.Subtitle, Math.Clamp(plan.CanvasWidth / 65.0, 14, 28), text, FontWeights.Normal, plan.CanvasWidth - (2 * plan.Margin));
             dc.PushOpacity(0.70);
-            // The subtitle sits under the title line, whose height is the same clamped font size
-            // times 1.15.
-            dc.DrawText(subtitle, new Point(plan.Margin, (plan.Margin * 0.65) + (Math.Clamp(plan.CanvasWidth / 24.0, 28, 72) * 1.15)));
+            // The subtitle sits under the title line, if there is one, whose height is the same
+            // clamped font size times 1.15.
+            dc.DrawText(subtitle, new Point(plan.Margin, (plan.Margin * 0.65) + (plan.Title.Length > 0 ? Math.Clamp(plan.CanvasWidth / 24.0, 28, 72) * 1.15 : 0)));
             dc.Pop();
         }
 
@@ -288,7 +288,9 @@ public sealed class CollageStudioProcessor : IImageGroupProcessor
             dc.Pop();
 
             if (plan.Frame && !frame.CaptionBelow)
-                dc.DrawRoundedRectangle(null, new Pen(accent, plan.FrameWidth), bounds, plan.CornerRadius, plan.CornerRadius);
+                // The pen is centred on its path, so the path is inset by half the width to keep
+                // the stroke inside the frame.
+                dc.DrawRoundedRectangle(null, new Pen(accent, plan.FrameWidth), new Rect(bounds.Left + (plan.FrameWidth / 2), bounds.Top + (plan.FrameWidth / 2), Math.Max(0, bounds.Width - plan.FrameWidth), Math.Max(0, bounds.Height - plan.FrameWidth)), plan.CornerRadius, plan.CornerRadius);
 
             if (frame.CaptionBelow && transform.Caption.Length > 0)
             {

@@ -10,7 +10,47 @@ namespace Belsarel.Rentalor.Imaging;
 /// </summary>
 internal readonly record struct HeifHeader(HeifKind Kind, bool Sequence)
 {
-    public static HeifHeader Read(Stream stream) => throw new NotImplementedException();
+    /// <summary>
+    /// Reads the leading ftyp box: the major brand decides first, then the compatible brands. A
+    /// missing or malformed ftyp gives HeifKind.None. The stream is rewound afterwards.
+    /// </summary>
+    public static HeifHeader Read(Stream stream)
+    {
+        stream.Position = 0;
+        try
+        {
+            Span<byte> header = stackalloc byte[16];
+            if (stream.Length < 16 || stream.ReadAtLeast(header, 16, false) < 16 || !header[4..8].SequenceEqual("ftyp"u8))
+                return default;
+            // The box must hold the major brand and minor version, and brands come in whole
+            // 4-byte units; 4096 bytes is far more than any real brand list.
+            var size = BinaryPrimitives.ReadUInt32BigEndian(header[..4]);
+            if (size < 16 || size > 4096 || size > stream.Length || size % 4 != 0)
+                return default;
+            var major = Encoding.ASCII.GetString(header[8..12]);
+            var brands = new byte[size - 16];
+            stream.ReadExactly(brands);
+            var compatible = Enumerable.Range(0, brands.Length / 4).Select(i => Encoding.ASCII.GetString(brands, i * 4, 4)).ToArray();
+            // avis, msf1 and the hevc family mark image sequences (animations, bursts).
+            var sequence = major is "avis" or "msf1" or "hevc" or "hevx" or "hevs" or "hevm";
+            static HeifKind KindOf(string brand) => brand switch
+            {
+                "avif" or "avis" => HeifKind.Avif,
+                "heic" or "heix" or "heim" or "heis" or "hevc" or "hevx" or "hevm" or "hevs" => HeifKind.Heic,
+                _ => HeifKind.None,
+            };
+            // Generic major brands such as mif1 or msf1 say nothing about the codec, so the
+            // first compatible brand that does decides.
+            var kind = KindOf(major);
+            if (kind == HeifKind.None)
+                kind = compatible.Select(KindOf).FirstOrDefault(value => value != HeifKind.None);
+            return new HeifHeader(kind, sequence && kind != HeifKind.None);
+        }
+        finally
+        {
+            stream.Position = 0;
+        }
+    }
     public static void ValidateDepth(Stream stream)
     {
         void RejectDepth() =>

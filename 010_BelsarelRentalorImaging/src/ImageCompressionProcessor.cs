@@ -46,7 +46,7 @@ public sealed class ImageCompressionProcessor : IFileProcessor
     {
         token.ThrowIfCancellationRequested();
         if (!CanProcess(toolId)) throw new UserOperationException("A képtömörítés JPEG, veszteséges WebP vagy AVIF kimenettel használható.");
-        if (options.Format is not (ImageOutputFormat.Jpeg or ImageOutputFormat.WebpLossy or ImageOutputFormat.Avif)) throw new UserOperationException("A képtömörítés JPEG, veszteséges WebP vagy AVIF kimenettel használható.");
+        if (options.Format is not (ImageOutputFormat.Jpeg or ImageOutputFormat.Webp or ImageOutputFormat.Avif)) throw new UserOperationException("A képtömörítés JPEG, veszteséges WebP vagy AVIF kimenettel használható.");
         if (options.Quality is < 1 or > 100) throw new UserOperationException("A minőség 1 és 100 között lehet.");
         if (toolId == "image.compress_target" && options.TargetSizeBytes is < 1024 or > 209_715_200L) throw new UserOperationException("A célméret 1 KiB és 200 MiB között lehet.");
         using var lease = new FileStream(sourcePath, FileMode.Open, FileAccess.Read, FileShare.Read);

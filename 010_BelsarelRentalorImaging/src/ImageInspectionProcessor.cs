@@ -8,10 +8,10 @@ namespace Belsarel.Rentalor.Imaging;
 public sealed class ImageInspectionProcessor : IFileProcessor
 {
     /// <summary>
-    /// The limits are process-wide ImageMagick settings, so they also apply to any other Magick.NET
-    /// use in the same process.
+    /// The limits are process-wide ImageMagick settings, so they are set only around the header
+    /// read below and the previous values are restored afterwards.
     /// </summary>
-    static ImageInspectionProcessor()
+    private static void ApplyLimits()
     {
         // Defensive ImageMagick resource guard for the already-fixed 200 MB input ceiling.
         ResourceLimits.Memory = 512UL << 20;
@@ -58,11 +58,13 @@ public sealed class ImageInspectionProcessor : IFileProcessor
         using var images = new MagickImageCollection();
         // Ping reads headers and profiles without decoding pixels. Any Magick failure, including
         // the ListLength limit, becomes one user message.
-        try { images.Ping(file, new MagickReadSettings { Format = format }); }
+        var limits = (ResourceLimits.Memory, ResourceLimits.Disk, ResourceLimits.Width, ResourceLimits.Height, ResourceLimits.ListLength, ResourceLimits.Thread);
+        try { ApplyLimits(); images.Ping(file, new MagickReadSettings { Format = format }); }
         catch (MagickException)
         {
             throw new UserOperationException("A kép fejléce nem olvasható, sérült vagy több mint két képkockás. Ez az ellenőrző legfeljebb két képkockát fogad.");
         }
+        finally { (ResourceLimits.Memory, ResourceLimits.Disk, ResourceLimits.Width, ResourceLimits.Height, ResourceLimits.ListLength, ResourceLimits.Thread) = limits; }
         token.ThrowIfCancellationRequested();
         if (images.Count is < 1 or > 2)
             throw new UserOperationException("Az ellenőrző legfeljebb két képkockát fogad.");

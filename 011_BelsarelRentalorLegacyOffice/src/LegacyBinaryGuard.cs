@@ -25,7 +25,7 @@ internal static class LegacyBinaryGuard {
                     Fail("Csak DOC, XLS és PPT fájlok használhatók.");
                     break;
             }
-        } catch (ArgumentOutOfRangeException) {
+        } catch (Exception error) when (error is ArgumentOutOfRangeException or IndexOutOfRangeException) {
             Fail("A régi dokumentum bináris szerkezete hiányos.");
         } catch (OverflowException) {
             Fail("A régi dokumentum bináris méretadata hibás.");

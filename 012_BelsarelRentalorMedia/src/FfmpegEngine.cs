@@ -241,16 +241,16 @@ public sealed class FfmpegEngine : IMediaProcessor, IVideoEngine, IAudioEngine
 				// A H.264 és a VP9 is páros méretű képkockát vár el.
 			var map = filter + "pad=ceil(iw/2)*2:ceil(ih/2)*2";
 			arguments.AddRange(["-map", "0:v:0", "-vf", map,
-				"-pix_fmt", "yuv420p", "-c:v", options.Format == MediaFormat.WebM ? "libvpx-vp9" : runtime.H264Encoder,
+				"-pix_fmt", "yuv420p", "-c:v", options.Format == MediaFormat.Webm ? "libvpx-vp9" : runtime.H264Encoder,
 				"-b:v", $"{options.VideoBitrateKbps}k"]);
-			if (options.Format == MediaFormat.WebM) arguments.AddRange(["-deadline", "good", "-cpu-used", "4"]);
+			if (options.Format == MediaFormat.Webm) arguments.AddRange(["-deadline", "good", "-cpu-used", "4"]);
 		}
 		else arguments.Add("-vn");
 		if (sound)
 		{
 			var codec = options.Format switch
 			{ MediaFormat.Wav => "pcm_s16le", MediaFormat.Flac => "flac", MediaFormat.Mp3 => "libmp3lame",
-				MediaFormat.WebM or MediaFormat.Opus => "libopus", MediaFormat.Ogg => "libvorbis", _ => "aac" };
+				MediaFormat.Webm or MediaFormat.Opus => "libopus", MediaFormat.Ogg => "libvorbis", _ => "aac" };
 			arguments.AddRange(["-map", "0:a:0", "-c:a", codec]);
 			if (options.Format is not (MediaFormat.Wav or MediaFormat.Flac))
 				arguments.AddRange(["-b:a", $"{options.AudioBitrateKbps}k"]);
@@ -439,7 +439,7 @@ public sealed class FfmpegEngine : IMediaProcessor, IVideoEngine, IAudioEngine
 		var startSilence = 0.0; var actualEnd = duration; double? pendingStart = null;
 		// The one-second timeout bounds matching time on large logs.
 		foreach (Match item in Regex.Matches(result.StandardError,
-			@"^\[(?:Parsed_)?silencedetect(?:_[0-9]+)? @ [0-9a-fA-F]+\] silence_(start|end):\s*([0-9.]+)",
+			@"^\[(?:Parsed_)?silencedetect(?:_[0-9]+)? @ (?:0x)?[0-9a-fA-F]+\] silence_(start|end):\s*([0-9.]+)",
 			RegexOptions.CultureInvariant | RegexOptions.Multiline, TimeSpan.FromSeconds(1)))
 		{
 			var markerTime = double.Parse(item.Groups[2].Value, CultureInfo.InvariantCulture);

@@ -189,13 +189,13 @@ public sealed partial class FfmpegUnifiedGroupProcessor : IMediaGroupProcessor
         if (options.Format == MediaFormat.Wav) final.AddRange(["-rf64", "auto"]);
         if (options.Format is MediaFormat.Mp4 or MediaFormat.Mov or MediaFormat.M4a) final.AddRange(["-movflags", "+faststart"]);
         Remaining(staging);
-        final.AddRange(["-f", options.Format switch { MediaFormat.Mkv => "matroska", MediaFormat.M4a => "ipod", MediaFormat.Adts => "adts", _ => options.Format.ToString().ToLowerInvariant() }, encoded]);
+        final.AddRange(["-f", options.Format switch { MediaFormat.Mkv => "matroska", MediaFormat.M4a => "ipod", MediaFormat.Aac => "adts", _ => options.Format.ToString().ToLowerInvariant() }, encoded]);
         await Encode(final, total, 65, 30, progress, workToken).ConfigureAwait(false);
         var outputInfo = await Inspect(encoded, workToken).ConfigureAwait(false);
         // The duration tolerance grows with the number of joins: at least 0.3 s, and 0.065 s per
         // source. With 20 sources that is 1.3 s. ADTS and MOV output are also checked for the
         // container that was actually produced.
-        if (outputInfo.Audios != 1 || outputInfo.SampleRate != 48000 || outputInfo.Channels != 2 || outputInfo.Videos != (video ? 1 : 0) || Math.Abs(outputInfo.Duration - total) > Math.Max(.3, paths.Length * .065) || video && (outputInfo.Width != width || outputInfo.Height != height || Math.Abs(outputInfo.Rate - first.Rate) > .001) || options.Format == MediaFormat.Adts && outputInfo.Container != "aac" || options.Format == MediaFormat.Mov && outputInfo.Brand.Trim() != "qt") throw new UserOperationException($"A kimeneti média ellenőrzése sikertelen: {outputInfo.Duration:0.###}/{total:0.###} s, {outputInfo.Width}×{outputInfo.Height}, {outputInfo.Rate:0.###}/{first.Rate:0.###} fps, {outputInfo.SampleRate} Hz, {outputInfo.Channels} csatorna.");
+        if (outputInfo.Audios != 1 || outputInfo.SampleRate != 48000 || outputInfo.Channels != 2 || outputInfo.Videos != (video ? 1 : 0) || Math.Abs(outputInfo.Duration - total) > Math.Max(.3, paths.Length * .065) || video && (outputInfo.Width != width || outputInfo.Height != height || Math.Abs(outputInfo.Rate - first.Rate) > .001) || options.Format == MediaFormat.Aac && outputInfo.Container != "aac" || options.Format == MediaFormat.Mov && outputInfo.Brand.Trim() != "qt") throw new UserOperationException($"A kimeneti média ellenőrzése sikertelen: {outputInfo.Duration:0.###}/{total:0.###} s, {outputInfo.Width}×{outputInfo.Height}, {outputInfo.Rate:0.###}/{first.Rate:0.###} fps, {outputInfo.SampleRate} Hz, {outputInfo.Channels} csatorna.");
         using (var outputLease = new UnifiedMediaPathLease(encoded, pinContent: false)) if (outputLease.Stream.Length <= 0) throw new UserOperationException("Üres kimenet készült.");
         UnifiedMediaFiles.MeasurePrivateDirectory(staging);
         progress.Invoke(99);

@@ -1,5 +1,3 @@
-using Belsarel.Rentalor.Core;
-
 namespace Belsarel.Rentalor.Media;
 
 public interface IOnlineMediaService

@@ -88,12 +88,12 @@ public sealed class MediaInspectionService
         // so only the listed containers are ever parsed.
         Core.Engines.ProcessRequest request = new(Path.Combine(directory, "ffprobe.exe"),
         [
-            "-hide_banner", "-nostdin", "-v", "error", "-probesize", MediaSafetyLimits.ProbeSize, "-analyzeduration", "+1800000000",
-            "-f", demuxer, "-print_format", "json=c=1", "-show_format", "-show_streams", "-i", "pipe:0",
+            "-hide_banner", "-v", "error", "-probesize", MediaSafetyLimits.ProbeSize, "-analyzeduration", "+1800000000",
+            "-f", demuxer, "-print_format", "json=c=1", "-show_format", "-show_streams", "-i", sourcePath,
         ], TimeSpan.FromMinutes(1), directory, OutputLimit, StandardErrorLineLimit: 16 * 1024);
-        // The verified, already-open handle is fed to the tool as standard input ("pipe:0"), so
-        // the tool reads exactly the file that was checked and never opens a path itself.
-        request = request with { StandardInput = locked };
+        // The verified handle stays open, shared only with readers, until the tool has finished, so
+        // the checked file cannot be changed while the tool reads it by its path (a pipe would hide
+        // the length of mp3, wav, ogg, opus, aac, ts and mpg files).
         Core.Engines.ProcessResult result;
         try { result = await run(request, token).ConfigureAwait(false); }
         finally { locked?.Dispose(); }
@@ -226,5 +226,21 @@ public sealed class MediaInspectionService
         double value = top / bottom;
         return double.IsFinite(value) && value > 0 && value <= 1_000_000 ? value : null;
     }
-    internal static JsonDocument? ParseInspection(string json) => throw new NotImplementedException();
+
+    /// <summary>
+    /// Parses an ffprobe JSON report for checking a produced file; anything that is not a bounded
+    /// JSON object with a "streams" array gives null.
+    /// </summary>
+    internal static JsonDocument? ParseInspection(string json)
+    {
+        if (string.IsNullOrWhiteSpace(json) || json.Length > OutputLimit) return null;
+        JsonDocument document;
+        try { document = JsonDocument.Parse(json, new JsonDocumentOptions { MaxDepth = 16 }); }
+        catch (JsonException) { return null; }
+        if (document.RootElement.ValueKind == JsonValueKind.Object &&
+            document.RootElement.TryGetProperty("streams", out JsonElement streams) && streams.ValueKind == JsonValueKind.Array)
+            return document;
+        document.Dispose();
+        return null;
+    }
 }

@@ -203,8 +203,9 @@ public sealed partial class MediaVisualExtractionProcessor : IMediaProcessor
 			// The probe must report exactly one video stream with a numeric nb_frames, or this
 			// line throws.
 			var frames = int.Parse(Text(video.Single(), "nb_frames"), CultureInfo.InvariantCulture);
-			// 134217728 bytes is 128 MiB, the same limit passed to FFmpeg as -fs.
-			if (frames != (int)Math.Ceiling(options.DurationSeconds * options.Fps) || size is < 1 or > 134217728 ||
+			// 134217728 bytes is 128 MiB, the same limit passed to FFmpeg as -fs. The fps filter
+			// rounds the clip's whole microseconds × fps to the nearest frame, halves upwards.
+			if (frames != (int)Math.Round(Math.Round(options.DurationSeconds * 1_000_000) * options.Fps / 1_000_000, MidpointRounding.AwayFromZero) || size is < 1 or > 134217728 ||
 				(document.RootElement.TryGetProperty("format", out var format) && format.TryGetProperty("format_name", out var name) && !name.GetString()!.Split(',').Contains("gif"))) throw new UserOperationException("Az elkészült GIF nem érvényes.");
 		}
 		else if (document.RootElement.GetProperty("streams").EnumerateArray().Count(stream => Text(stream, "codec_type") == "video") != 1)

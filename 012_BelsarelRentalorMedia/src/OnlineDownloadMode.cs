@@ -1,5 +1,3 @@
-using Belsarel.Rentalor.Core;
-
 namespace Belsarel.Rentalor.Media;
 
 public enum OnlineDownloadMode { VideoAndAudio, AudioOnly, VideoOnly }

@@ -148,7 +148,7 @@ public sealed partial class OnlineMediaService : IOnlineMediaService
                 arguments.AddRange(["--extract-audio", "--audio-format", options.AudioFormat.ToLowerInvariant()]);
             if (options.DownloadThumbnail) arguments.Add("--write-thumbnail");
             else arguments.Add("--no-write-thumbnail");
-            if (options.EmbedMetadata) arguments.Add("--embed-metadata");
+            if (options.EmbedMetadata && ffmpeg is not null) arguments.Add("--embed-metadata");
             arguments.AddRange(["--newline", "--progress", "--progress-template",
                 "download:BELSAREL_PROGRESS|%(progress.downloaded_bytes)s|%(progress.total_bytes)s|" +
                 "%(progress.total_bytes_estimate)s|%(progress.fragment_index)s|%(progress.fragment_count)s|" +

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Belsarel.Rentalor.Core;
 using Belsarel.Rentalor.Core.Engines;
-using Belsarel.Rentalor.Media;
 using Belsarel.Rentalor.OnlineMedia;
 
 namespace Belsarel.Rentalor.OnlineComposition;
@@ -108,7 +107,7 @@ public sealed class OnlineCompositionService(string ytDlpExecutablePath, string 
         }
         return duration;
     }
-    private static OnlineFormat Select(Belsarel.Rentalor.OnlineMedia.OnlineMediaInfo metadata, string id, bool video, int height) {
+    private static OnlineFormat Select(OnlineMediaInfo metadata, string id, bool video, int height) {
         var matches = metadata.Formats.Where(format => format.Id == id).ToArray();
         // The id must match exactly one offered format. A video id must be video-only and no
         // taller than the requested height; an audio id must be audio-only.
@@ -168,7 +167,7 @@ public sealed class OnlineCompositionService(string ytDlpExecutablePath, string 
             var videoPath = Path.Combine(directory, "video." + video.Extension);
             var audioPath = Path.Combine(directory, "audio." + audioFormat.Extension);
             var videoResult = await initialDownloader.DownloadInspectedAsync(videoUrl, videoPath,
-                new Belsarel.Rentalor.OnlineMedia.OnlineDownloadOptions(request.VideoFormatId, request.MaximumHeight, false, true, false), videoMetadata,
+                new OnlineDownloadOptions(request.VideoFormatId, request.MaximumHeight, false, true, false), videoMetadata,
                 new InlineProgress(value => progress?.Report(Math.Clamp(value, 0, 100) * .4)), token).ConfigureAwait(false);
             // The audio budget is whatever the measured video download left over. For example, a
             // 900 MiB video leaves 124 MiB, and that figure becomes the audio downloader's
@@ -180,7 +179,7 @@ public sealed class OnlineCompositionService(string ytDlpExecutablePath, string 
             // The height argument is passed as 1080 for the audio download. Select has already
             // checked the audio format, and it does not filter by height.
             var audioResult = await Downloader(remaining).DownloadInspectedAsync(audioUrl, audioPath,
-                new Belsarel.Rentalor.OnlineMedia.OnlineDownloadOptions(request.AudioFormatId, 1080, true, false, false), audioMetadata,
+                new OnlineDownloadOptions(request.AudioFormatId, 1080, true, false, false), audioMetadata,
                 new InlineProgress(value => progress?.Report(40 + Math.Clamp(value, 0, 100) * .4)), token).ConfigureAwait(false);
             if (audioResult.Bytes > remaining) throw new UserOperationException("A két sáv túllépte az 1 GiB korlátot; nem készült kimenet.");
             // Hold write-blocking handles through FFmpeg; no inspect-then-open replacement window.

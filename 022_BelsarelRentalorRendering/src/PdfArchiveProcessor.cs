@@ -46,6 +46,9 @@ public sealed class PdfArchiveProcessor : IDocumentProcessor
             await new PdfiumPdfRenderer().RenderAsync(sourcePaths[0], rasterDirectory, new PdfRasterOptions { Dpi = 150, Format = ImageOutputFormat.Png }, p => progress(p * 0.65), token).ConfigureAwait(false);
             using var output = new PdfSharp.Pdf.PdfDocument();
             output.SetPdfA();
+            // SetPdfA also makes the document PDF/UA, which refuses drawing outside the structure; the page
+            // images are drawn as artifacts.
+            var structure = PdfSharp.UniversalAccessibility.UAManager.ForDocument(output).StructureBuilder;
             for (var index = 0; index < dimensions.Count; ++index)
             {
                 token.ThrowIfCancellationRequested();
@@ -66,7 +69,9 @@ public sealed class PdfArchiveProcessor : IDocumentProcessor
                 page.Width = XUnit.FromPoint(dimensions[index].Width);
                 page.Height = XUnit.FromPoint(dimensions[index].Height);
                 using var graphics = XGraphics.FromPdfPage(page);
+                structure.BeginArtifact();
                 graphics.DrawImage(xImage, 0, 0, page.Width.Point, page.Height.Point);
+                structure.End();
                 // Rendering covers 0–65 and page assembly 65–90; with 4 pages, page 2 reports 65 +
                 // 25·2/4 = 77.5.
                 progress(65 + 25.0 * (index + 1) / dimensions.Count);

@@ -119,7 +119,7 @@ public sealed class PdfContentEditor
             // leaves the page unchanged rather than half edited.
             foreach (var edit in pageGroup)
             {
-                if (edit.Reference.ObjectIndex >= objects.Count)
+                if (edit.Reference.ObjectIndex < 0 || edit.Reference.ObjectIndex >= objects.Count)
                     throw ChangedSelection();
                 var description = objects[edit.Reference.ObjectIndex].Description;
                 // The reference carries a fingerprint of type, text, font, colour, bounds and
@@ -154,10 +154,12 @@ public sealed class PdfContentEditor
                     if (fpdf_edit.FPDFTextSetText(state.Handle, ref units[0]) == 0)
                         throw new UserOperationException("Az eredeti betűtípussal a szöveg nem írható át.");
                     // A fresh text page is built after the change; reading the text back catches
-                    // glyphs the original font cannot show, which would otherwise be lost
-                    // silently.
+                    // characters the font's encoding cannot hold, and every visible character
+                    // must also have a glyph outline, since a subset font reads back right but
+                    // draws nothing for a glyph it lacks.
                     using var textPage = new NativeTextPage(page.Handle, token);
-                    if (textPage.ReadText(state.Handle) != edit.ReplacementText)
+                    if (textPage.ReadText(state.Handle) != edit.ReplacementText
+                        || edit.ReplacementText.Any(c => !char.IsWhiteSpace(c) && fpdf_edit.FPDFFontGetGlyphPath(fpdf_edit.FPDFTextObjGetFont(state.Handle)!, c, (float)state.FontSize) is null))
                         throw new UserOperationException(
                             "Az eredeti PDF-betűtípus nem tartalmazza az új szöveg minden karakterét. Használj más szöveget vagy szúrj be új szövegelemet.");
                     state.Text = edit.ReplacementText;

@@ -2,9 +2,10 @@ using Belsarel.Rentalor.Core;
 
 namespace Belsarel.Rentalor.Rendering;
 
-internal sealed class RedactionSourceLease : IDisposable
+/// <summary>The rendering tools' name for the shared source lease: a file held open for reading, or a folder held in place.</summary>
+internal sealed class RedactionSourceLease(string path, bool ownsDirectory) : IDisposable
 {
-    public RedactionSourceLease(string path, bool ownsDirectory) => throw new NotImplementedException();
-    public FileStream Stream => throw new NotImplementedException();
-    public void Dispose() => throw new NotImplementedException();
+    private readonly VerifiedSourceLease lease = new(path, ownsDirectory);
+    public FileStream Stream => lease.Stream;
+    public void Dispose() => lease.Dispose();
 }

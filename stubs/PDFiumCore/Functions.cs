@@ -44,6 +44,8 @@ public static class fpdf_edit
     [DllImport(Native.Library, EntryPoint = "FPDFTextObj_GetTextRenderMode")] private static extern int NativeFPDFTextObj_GetTextRenderMode(nint text);
     public static int FPDFTextSetText(FpdfPageobjectT text_object, ref ushort text) => NativeFPDFText_SetText(text_object.__Instance, ref text);
     [DllImport(Native.Library, EntryPoint = "FPDFText_SetText")] private static extern int NativeFPDFText_SetText(nint text_object, ref ushort text);
+    public static FpdfGlyphpathT? FPDFFontGetGlyphPath(FpdfFontT font, uint glyph, float font_size) => FpdfGlyphpathT.From(NativeFPDFFont_GetGlyphPath(font.__Instance, glyph, font_size));
+    [DllImport(Native.Library, EntryPoint = "FPDFFont_GetGlyphPath")] private static extern nint NativeFPDFFont_GetGlyphPath(nint font, uint glyph, float font_size);
     public static FpdfDocumentT? FPDF_CreateNewDocument() => FpdfDocumentT.From(NativeFPDF_CreateNewDocument());
     [DllImport(Native.Library, EntryPoint = "FPDF_CreateNewDocument")] private static extern nint NativeFPDF_CreateNewDocument();
 }

@@ -31,6 +31,13 @@ public sealed class FpdfFontT
     internal static FpdfFontT? From(nint instance) => instance == 0 ? null : new FpdfFontT(instance);
 }
 
+public sealed class FpdfGlyphpathT
+{
+    private FpdfGlyphpathT(nint instance) => __Instance = instance;
+    public nint __Instance { get; }
+    internal static FpdfGlyphpathT? From(nint instance) => instance == 0 ? null : new FpdfGlyphpathT(instance);
+}
+
 public sealed class FpdfPageT
 {
     private FpdfPageT(nint instance) => __Instance = instance;
@@ -79,7 +86,10 @@ public sealed class FS_MATRIX_ : IDisposable
     public void Dispose() => Marshal.FreeHGlobal(__Instance);
 }
 
-/// <summary>A native FPDF_FILEWRITE: version, then the WriteBlock callback, whose size is a C unsigned long.</summary>
+/// <summary>
+/// A native FPDF_FILEWRITE: version, then the WriteBlock callback, whose size is a C unsigned long (64 bits on Linux
+/// x64 and arm64). The delegate is kept in a field, so it lives as long as the struct that native code calls through.
+/// </summary>
 public sealed class FPDF_FILEWRITE_ : IDisposable
 {
     private Delegates.Func_int___IntPtr___IntPtr_ulong? writeBlock;
