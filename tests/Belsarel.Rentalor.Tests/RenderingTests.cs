@@ -106,19 +106,18 @@ public class RenderingTests
         Assert.Equal("""[{"width":612,"height":792},{"width":792,"height":612},{"width":612,"height":792}]""", Json("pdf-inspect", output).ToJsonString());
     }
 
-    // Called directly: from rentalor, PdfSharpProcessor (registered first) takes pdf.merge and pdf.split.
     [Fact]
-    public async Task MergeAndSplitFollowTheStudioPlan()
+    public void MergeAndSplitWithAStudioPlanReachThePdfiumEngine()
     {
         var dir = Rentalor.Folder();
         string first = Make(dir, "a.pdf", "A1", "A2", "A3"), second = Make(dir, "b.pdf", "B1", "B2"), merged = Path.Combine(dir, "out.pdf");
-        var engine = new PdfiumMergeProcessor();
-        var plan = new PdfStudioPlan([Sha(first), Sha(second)], [new PdfStudioPage(1, 1), new PdfStudioPage(0, 0)]);
-        await engine.ProcessAsync("pdf.merge", [first, second], merged, new PdfOptions { StudioPlan = plan }, _ => { }, default);
+        var run = Rentalor.Run(null, "pdf.merge", merged, first, second, "--options", Plan([first, second], """{"sourceIndex":1,"pageIndex":1},{"sourceIndex":0,"pageIndex":0}"""));
+        Assert.True(run.Code == 0, run.Error);
         Assert.Equal(["B2", "A1"], Text(merged));
         var parts = Directory.CreateDirectory(Path.Combine(dir, "parts")).FullName;
-        plan = new PdfStudioPlan([Sha(first)], [new PdfStudioPage(0, 2), new PdfStudioPage(0, 0) { RotationDegrees = 270 }]);
-        await engine.ProcessAsync("pdf.split", [first], parts, new PdfOptions { StudioPlan = plan, SplitMode = PdfSplitMode.EveryPage }, _ => { }, default);
+        run = Rentalor.Run(null, "pdf.split", parts, first, "--options",
+            Plan([first], """{"sourceIndex":0,"pageIndex":2},{"sourceIndex":0,"pageIndex":0,"rotationDegrees":270}""").Replace("{\"studioPlan\"", "{\"splitMode\":\"EveryPage\",\"studioPlan\""));
+        Assert.True(run.Code == 0, run.Error);
         Assert.Equal(["oldal_0001.pdf:A3@0", "oldal_0002.pdf:A1@270"], Directory.GetFiles(parts).Order()
             .Select(file => $"{Path.GetFileName(file)}:{Text(file)[0]}@{Pig.Open(file).GetPage(1).Rotation.Value}").ToArray());
     }
