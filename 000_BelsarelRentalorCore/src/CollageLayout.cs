@@ -40,12 +40,6 @@ public static class CollageLayout
             var inRow = Math.Min(columns, count - row * columns);
             var x = left + (width - (inRow * cellWidth + (inRow - 1) * gap)) / 2 + column * (cellWidth + gap);
             var y = top + row * (cellHeight + gap);
-            if (plan.Template == CollageTemplate.Polaroid)
-            {
-                // Cards are shrunk to 88% so their tilt of -3, 0 or 3 degrees stays inside the cell.
-                frames.Add(new CollageFrame(index, x + cellWidth * 0.06, y + cellHeight * 0.06, cellWidth * 0.88, cellHeight * 0.88, (index % 3 - 1) * 3.0, true));
-                continue;
-            }
             frames.Add(new CollageFrame(index, x, y, cellWidth, cellHeight, 0, plan.Images[index].Caption.Length > 0));
         }
         return frames;
