@@ -10,6 +10,6 @@ internal static partial class Program
         Processors.Add(new ZipArchiveProcessor());
         Processors.Add(new SevenZipArchiveProcessor(Self, RuntimeComponentPaths.Current.SevenZipExecutablePath));
         Workers["--7z-worker"] = SevenZipWorker.Run;
-        Verbs["folder-scan"] = async (args, token) => await new FolderArchiveScanService().ScanAsync(args[0], null, token);
+        Verbs["folder-scan"] = async (args, token) => await new FolderArchiveScanService().ScanAsync(Path.GetFullPath(args[0]), null, token);
     }
 }

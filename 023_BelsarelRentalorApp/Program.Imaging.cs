@@ -24,6 +24,6 @@ internal static partial class Program
         Processors.Add(new DocumentPhotoProcessor());
         Workers["--ocr-worker"] = Workers["--orientation-worker"] = Workers["--ocr-pdf-worker"] = OcrWorker.Run;
         Verbs["document-edges"] = async (a, t) => { var r = await new DocumentEdgeService().AnalyzeAsync(a[0], t); return new { r.SourceWidth, r.SourceHeight, r.SuggestedQuad, r.Confidence, r.Message, r.SourceSha256 }; };
-        Verbs["document-photos-preview"] = async (a, t) => { int o = Array.IndexOf(a, "--options"); var p = await new DocumentPhotoProcessor().CreatePreviewAsync(o < 0 ? a : a[..o], Options<GroupImageOptions>(o < 0 ? null : a[o + 1]), t); return new { p.Width, p.Height, p.EncodedBytes }; };
+        Verbs["document-photos-preview"] = async (a, t) => { int o = Array.IndexOf(a, "--options"); var p = await new DocumentPhotoProcessor().CreatePreviewAsync((o < 0 ? a : a[..o]).Select(Path.GetFullPath).ToArray(), Options<GroupImageOptions>(o < 0 ? null : a[o + 1]), t); return new { p.Width, p.Height, p.EncodedBytes }; };
     }
 }

@@ -24,6 +24,6 @@ internal static partial class Program
         Processors.Add(new OfficeCommentsProcessor());
         // rentalor pdf-table-preview <pdf> '{"pageIndex":0,"leftRatio":0,"topRatio":0,"widthRatio":1,"heightRatio":1}'
         Verbs["pdf-table-preview"] = async (args, token) => await new PdfOfficeConversionProcessor()
-            .CreateTablePreviewAsync(args[0], JsonSerializer.Deserialize<PdfTableSelection>(args[1], Json)!, token);
+            .CreateTablePreviewAsync(Path.GetFullPath(args[0]), JsonSerializer.Deserialize<PdfTableSelection>(args[1], Json)!, token);
     }
 }

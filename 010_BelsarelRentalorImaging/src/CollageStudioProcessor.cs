@@ -288,9 +288,7 @@ public sealed class CollageStudioProcessor : IImageGroupProcessor
             dc.Pop();
 
             if (plan.Frame && !frame.CaptionBelow)
-                // The pen is centred on its path, so the path is inset by half the width to keep
-                // the stroke inside the frame.
-                dc.DrawRoundedRectangle(null, new Pen(accent, plan.FrameWidth), new Rect(bounds.Left + (plan.FrameWidth / 2), bounds.Top + (plan.FrameWidth / 2), Math.Max(0, bounds.Width - plan.FrameWidth), Math.Max(0, bounds.Height - plan.FrameWidth)), plan.CornerRadius, plan.CornerRadius);
+                dc.DrawRoundedRectangle(null, new Pen(accent, plan.FrameWidth), bounds, plan.CornerRadius, plan.CornerRadius);
 
             if (frame.CaptionBelow && transform.Caption.Length > 0)
             {

@@ -11,6 +11,7 @@ public sealed class ImageInspectionProcessor : IFileProcessor
     /// The limits are process-wide ImageMagick settings, so they are set only around the header
     /// read below and the previous values are restored afterwards.
     /// </summary>
+    private static readonly object LimitsLock = new();
     private static void ApplyLimits()
     {
         // Defensive ImageMagick resource guard for the already-fixed 200 MB input ceiling.
@@ -58,13 +59,17 @@ public sealed class ImageInspectionProcessor : IFileProcessor
         using var images = new MagickImageCollection();
         // Ping reads headers and profiles without decoding pixels. Any Magick failure, including
         // the ListLength limit, becomes one user message.
-        var limits = (ResourceLimits.Memory, ResourceLimits.Disk, ResourceLimits.Width, ResourceLimits.Height, ResourceLimits.ListLength, ResourceLimits.Thread);
-        try { ApplyLimits(); images.Ping(file, new MagickReadSettings { Format = format }); }
-        catch (MagickException)
+        // One inspection at a time sets and restores the limits, so two at once can't leave them set.
+        lock (LimitsLock)
         {
-            throw new UserOperationException("A kép fejléce nem olvasható, sérült vagy több mint két képkockás. Ez az ellenőrző legfeljebb két képkockát fogad.");
+            var limits = (ResourceLimits.Memory, ResourceLimits.Disk, ResourceLimits.Width, ResourceLimits.Height, ResourceLimits.ListLength, ResourceLimits.Thread);
+            try { ApplyLimits(); images.Ping(file, new MagickReadSettings { Format = format }); }
+            catch (MagickException)
+            {
+                throw new UserOperationException("A kép fejléce nem olvasható, sérült vagy több mint két képkockás. Ez az ellenőrző legfeljebb két képkockát fogad.");
+            }
+            finally { (ResourceLimits.Memory, ResourceLimits.Disk, ResourceLimits.Width, ResourceLimits.Height, ResourceLimits.ListLength, ResourceLimits.Thread) = limits; }
         }
-        finally { (ResourceLimits.Memory, ResourceLimits.Disk, ResourceLimits.Width, ResourceLimits.Height, ResourceLimits.ListLength, ResourceLimits.Thread) = limits; }
         token.ThrowIfCancellationRequested();
         if (images.Count is < 1 or > 2)
             throw new UserOperationException("Az ellenőrző legfeljebb két képkockát fogad.");

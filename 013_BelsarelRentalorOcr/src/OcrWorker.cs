@@ -40,7 +40,6 @@ public static class OcrWorker
             foreach (string file in new[] { "tesseract50.dll", "leptonica-1.82.0.dll" })
                 if (!File.Exists(Path.Combine(directory, "x64", file))) return 3;
             string models = Path.Combine(directory, "enginemodels");
-            if (!new[] { "eng.traineddata", "hun.traineddata", isPdf ? "pdf.ttf" : isOrientation ? "osd.traineddata" : "eng.traineddata" }.All(model => File.Exists(Path.Combine(models, model)))) return 3;
             // Every mode checks both language models, even orientation mode, which loads only
             // "osd".
             foreach ((string model, string hash) in new (string Name, string Digest)[] { ("eng","7D4322BD2A7749724879683FC3912CB542F19906C83BCC1A52132556427170B2"), ("hun","35067E7CFE102DCDC953F9A758FDFAA6296B17A1EE6D874EE780FA306430B9FB") })
@@ -167,7 +166,7 @@ public static class OcrWorker
                         image.XRes = dpi; image.YRes = dpi;
                         using Page page = engine.Process(image, PageSegMode.Auto);
                         if (!renderer.AddPage(page)) return 5;
-                        Console.WriteLine(FormattableString.Invariant($"PROGRESS:{100.0 * (index + 1) / images.Length:0.###}"));
+                        Console.WriteLine($"PROGRESS:{100.0 * (index + 1) / images.Length:0.###}");
                         Console.Out.Flush();
                     }
                 }

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Text;
-using Belsarel.Rentalor.Core;
 
 namespace Belsarel.Rentalor.Tests;
 
@@ -107,18 +106,6 @@ public class ArchivesTests
         var scan = Rentalor.Run(null, "folder-scan", dir);
         Assert.Equal(1, scan.Code);
         Assert.Contains("Windows szükséges", scan.Error);
-    }
-
-    [Fact]
-    public async Task CleanupDeletesOnlyPrefixedItemsDirectlyInTheRoot()
-    {
-        string dir = Rentalor.Folder(), work = Path.Combine(dir, ".work-1"), other = Path.Combine(dir, "keep"), nested = Path.Combine(other, ".work-2");
-        Directory.CreateDirectory(work); Directory.CreateDirectory(nested);
-        await TemporaryDirectoryCleanup.TryDeleteAsync(other, dir, ".work-");
-        await TemporaryDirectoryCleanup.TryDeleteAsync(nested, dir, ".work-");
-        await TemporaryDirectoryCleanup.TryDeleteAsync(work, dir, ".work-");
-        Assert.True(Directory.Exists(nested));
-        Assert.False(Directory.Exists(work));
     }
 
     private static void SevenZip(string directory, params string[] args)

@@ -4,7 +4,7 @@ namespace Belsarel.Rentalor.Core.Engines;
 /// One run of an outside program. <see cref="StandardOutputLimitBytes"/> caps the captured standard output,
 /// <see cref="StandardErrorLineLimit"/> the captured standard error (in characters); past either the result says
 /// it was truncated. <see cref="StandardOutputLine"/> sees every output line, and an exception it throws stops the run.
-/// <see cref="MemoryLimit"/> stops the program when its working set grows past it.
+/// <see cref="MemoryLimit"/> stops the program when its own working set grows past it.
 /// </summary>
 public sealed record ProcessRequest(
     string FileName,

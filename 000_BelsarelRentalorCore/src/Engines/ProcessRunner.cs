@@ -39,12 +39,12 @@ public sealed class ProcessRunner
         var errors = Task.Run(async () =>
         {
             while (await process.StandardError.ReadLineAsync(CancellationToken.None).ConfigureAwait(false) is { } line)
-                if (error.Length + line.Length + 1 > request.StandardErrorLineLimit) errorTruncated = true; else error.Append(line).Append('\n');
+                if (errorTruncated || error.Length + line.Length + 1 > request.StandardErrorLineLimit) errorTruncated = true; else error.Append(line).Append('\n');
         });
         var input = Task.Run(async () =>
         {
             try { if (request.StandardInput is { } source) await source.CopyToAsync(process.StandardInput.BaseStream, stop.Token).ConfigureAwait(false); }
-            catch (IOException) { } // the program may exit without reading all of its input
+            catch (Exception exception) when (exception is IOException or OperationCanceledException) { } // the program may exit or be stopped before reading all of its input
             finally { try { process.StandardInput.Close(); } catch (IOException) { } }
         });
         var memory = request.MemoryLimit is long limit ? Task.Run(async () =>
@@ -56,12 +56,17 @@ public sealed class ProcessRunner
                 await Task.Delay(100, CancellationToken.None).ConfigureAwait(false);
             }
         }) : Task.CompletedTask;
+        bool stopped = false;
+        void Stop() { stopped = true; try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { } }
         try { await process.WaitForExitAsync(stop.Token).ConfigureAwait(false); }
-        catch (OperationCanceledException) { try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { } await process.WaitForExitAsync(CancellationToken.None).ConfigureAwait(false); }
-        await Task.WhenAll(reading, errors, input, memory).ConfigureAwait(false);
+        catch (OperationCanceledException) { Stop(); await process.WaitForExitAsync(CancellationToken.None).ConfigureAwait(false); }
+        // A program it started may keep the output open after it exits; the time limit bounds that wait too.
+        if (!stopped)
+            try { await Task.WhenAll(reading, errors, input, memory).WaitAsync(stop.Token).ConfigureAwait(false); }
+            catch (OperationCanceledException) { Stop(); }
         if (failure is not null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(failure);
         cancellationToken.ThrowIfCancellationRequested();
-        if (stop.IsCancellationRequested) throw new UserOperationException("A külső program nem fejeződött be az időkorláton belül: " + Path.GetFileName(request.FileName));
+        if (stopped) throw new UserOperationException("A külső program nem fejeződött be az időkorláton belül: " + Path.GetFileName(request.FileName));
         return new ProcessResult(process.ExitCode, output.ToString(), error.ToString(), outputTruncated, errorTruncated);
     }
 }
