@@ -21,12 +21,12 @@ internal static partial class Program
         Processors.Add(new OnlineClipProcessor());
         Verbs["online-inspect"] = async (a, t) => await new YtDlpEngine(paths.YtDlpExecutablePath, paths.DenoExecutablePath).InspectAsync(a[0], t);
         Verbs["online-download"] = async (a, t) => await new YtDlpEngine(paths.YtDlpExecutablePath, paths.DenoExecutablePath)
-            .DownloadAsync(a[0], a[1], a.Length > 2 ? JsonSerializer.Deserialize<EngineDownloadOptions>(a[2], Json)! : new(), new OnlineProgress(), t);
+            .DownloadAsync(a[0], Path.GetFullPath(a[1]), a.Length > 2 ? JsonSerializer.Deserialize<EngineDownloadOptions>(a[2], Json)! : new(), new OnlineProgress(), t);
         Verbs["online-compose"] = async (a, t) => await new OnlineCompositionService(paths.YtDlpExecutablePath, paths.FfmpegDirectory, paths.DenoExecutablePath)
-            .ComposeAsync(JsonSerializer.Deserialize<OnlineCompositionRequest>(a[1], Json)!, a[0], new OnlineProgress(), t);
+            .ComposeAsync(JsonSerializer.Deserialize<OnlineCompositionRequest>(a[1], Json)!, Path.GetFullPath(a[0]), new OnlineProgress(), t);
         Verbs["online-media-inspect"] = async (a, t) => await new OnlineMediaService().InspectAsync(a[0], t);
         Verbs["online-media-download"] = async (a, t) => await new OnlineMediaService()
-            .DownloadAsync(a[0], a[1], a[2], a.Length > 3 ? JsonSerializer.Deserialize<MediaDownloadOptions>(a[3], Json)! : new(), new OnlineProgress(), t);
+            .DownloadAsync(a[0], Path.GetFullPath(a[1]), a[2], a.Length > 3 ? JsonSerializer.Deserialize<MediaDownloadOptions>(a[3], Json)! : new(), new OnlineProgress(), t);
     }
 
     /// <summary>Prints progress to standard error, as the tools do.</summary>

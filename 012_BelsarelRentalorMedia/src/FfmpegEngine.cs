@@ -377,7 +377,7 @@ public sealed class FfmpegEngine : IMediaProcessor, IVideoEngine, IAudioEngine
 		var result = await runner.RunAsync(new ProcessRequest(executable,
 			["-hide_banner", "-loglevel", "info", "-nostdin", "-nostats", "-progress", "pipe:1", "-protocol_whitelist", "file,pipe", "-f", demuxer, "-i", source,
 				"-map", "0:a:0", "-vn", "-sn", "-dn", "-af", prefix, "-f", "null", "-"], TimeSpan.FromHours(24),
-			null, 4194304, StandardOutputLine: line =>
+			null, 4194304, StandardErrorLineLimit: 4194304, StandardOutputLine: line =>
 			{
 				if (line.StartsWith("out_time_us=", StringComparison.Ordinal)
 					&& long.TryParse(line.AsSpan("out_time_us=".Length), NumberStyles.Integer, CultureInfo.InvariantCulture, out var us))

@@ -86,7 +86,7 @@ public sealed class MediaInspectionService
 
         // The demuxer is forced from the extension with "-f" rather than left to content sniffing,
         // so only the listed containers are ever parsed.
-        Core.Engines.ProcessRequest request = new(Path.Combine(directory, "ffprobe.exe"),
+        Core.Engines.ProcessRequest request = new(executable,
         [
             "-hide_banner", "-v", "error", "-probesize", MediaSafetyLimits.ProbeSize, "-analyzeduration", "+1800000000",
             "-f", demuxer, "-print_format", "json=c=1", "-show_format", "-show_streams", "-i", sourcePath,

@@ -41,11 +41,8 @@ public sealed class OnlineClipService
         {
             // Download fills 0–40 of progress and the cut 40–95.
             var source = Path.Combine(directory, "source." + request.SourceExtension);
-            var download = await downloader.DownloadAsync(request.Url, source, new OnlineMedia.OnlineDownloadOptions(request.FormatId, RequireVideoAndAudio: true),
+            await downloader.DownloadAsync(request.Url, source, new OnlineMedia.OnlineDownloadOptions(request.FormatId, RequireVideoAndAudio: true),
                 new Forward(value => progress?.Report(value * .4)), token).ConfigureAwait(false);
-            if (download.Format.Id != request.FormatId || download.Format.Extension != request.SourceExtension)
-                throw new UserOperationException("A letöltött videó eltér a kiválasztottól.");
-            using var openedSource = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read);
             var input = await inspector.InspectVerifiedAsync(source, runtime, token).ConfigureAwait(false);
             if (!input.HasVideo || !input.HasAudio || input.DurationSeconds is not > 0 or > 86400)
                 throw new UserOperationException("Hangot is tartalmazó, legfeljebb 24 órás videó szükséges.");

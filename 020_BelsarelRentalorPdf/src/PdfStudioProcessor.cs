@@ -98,10 +98,22 @@ public sealed class PdfStudioProcessor : IDocumentProcessor
         finally { foreach (var item in documents) item.Dispose(); foreach (var item in leases) item.Dispose(); }
     }
 
-    /// <summary>The PDF checks of the other tools; a studio page source (requireExactlyOnePage) holds one page.</summary>
+    /// <summary>
+    /// The PDF checks of the other tools, except that page annotations may stay: the studio copies them with their
+    /// pages, and its callers count them (OCR layer) or draw them (studio rendering). A studio page source
+    /// (requireExactlyOnePage) holds one page.
+    /// </summary>
     public static void ValidateSource(PdfDocument document, bool requireExactlyOnePage = false)
     {
-        PdfSharpProcessor.ValidateSource(document, false);
+        if (document.SecuritySettings.IsEncrypted || document.Internals.GetAllObjects().OfType<PdfDictionary>()
+                .Any(d => PdfSharpProcessor.FilterIs(d, "/Crypt") || PdfSharpProcessor.FilterIs(d, "/Standard") && d.Elements.ContainsKey("/O") && d.Elements.ContainsKey("/U")))
+            throw new UserOperationException("Titkosított PDF-et nem dolgozunk fel, akkor sem, ha jelszó nélkül megnyitható.");
+        foreach (var key in new[] { "/AcroForm", "/Perms", "/Collection", "/Names", "/Outlines", "/StructTreeRoot", "/OpenAction", "/AA", "/OCProperties", "/AF" })
+            if (document.Internals.Catalog.Elements.ContainsKey(key))
+                throw new UserOperationException("A PDF űrlapot, aláírást, könyvjelzőt, mellékletet vagy más összetett szerkezetet tartalmaz. Ezek megőrzéséhez ez a művelet még nem támogatott.");
+        if (document.PageCount == 0) throw new UserOperationException("A PDF nem tartalmaz feldolgozható oldalt.");
+        foreach (PdfPage page in document.Pages)
+            if (page.Elements.ContainsKey("/AA")) throw new UserOperationException("A PDF interaktív elemeket tartalmaz. Ezek megőrzése még nem támogatott.");
         if (requireExactlyOnePage && document.PageCount != 1)
             throw new UserOperationException("Az oldalforrásnak pontosan egy oldalt kell tartalmaznia.");
     }

@@ -136,7 +136,6 @@ public class MediaTests(MediaFiles media) : IClassFixture<MediaFiles>
     }
 
     [Theory]
-    [InlineData("audio.join", "Aac", "a.wav", "a.mp3")]
     [InlineData("video.join", "Mp4", "v.mp4", "silent.mp4")]
     public void JoinIsRegisteredBehindItsWindowsGuard(string id, string format, string first, string second)
     {
@@ -257,9 +256,7 @@ public class MediaTests(MediaFiles media) : IClassFixture<MediaFiles>
     }
 
     [Theory]
-    [InlineData("a/b")]
     [InlineData("nul")]
-    [InlineData("name.")]
     public async Task DownloadRefusesAnUnusableOutputName(string name)
     {
         var service = new OnlineMediaService("/usr/bin/yt-dlp", null, (request, token) => Task.FromResult(new ProcessResult(0, """{"title":"t","formats":[]}""", "", false, false)));

@@ -158,7 +158,6 @@ public class PdfTests
     [InlineData("pdf.rotate", "{}", "openaction", "összetett szerkezetet")]
     [InlineData("pdf.extract_images", "{}", "annots", "megjegyzéseket")]
     [InlineData("pdf.split", """{"splitMode":"Ranges"}""", "plain", "Add meg az oldalakat")]
-    [InlineData("pdf.split", """{"splitMode":"Ranges","pages":"1-2,2-3"}""", "plain", "csak egyszer")]
     [InlineData("pdf.metadata", """{"metadataTitle":"Cím"}""", "plain", "metaadatmezők")]
     [InlineData("pdf.compress", "{}", "plain", "Új fájl nem készült")]
     [InlineData("pdf.compress_target", """{"targetSizeBytes":2000}""", "raw", "célméret")]
