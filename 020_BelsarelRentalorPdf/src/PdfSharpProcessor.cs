@@ -491,7 +491,7 @@ public sealed class PdfSharpProcessor() : IDocumentProcessor, IPdfEngine, IToolE
         }
     }
 
-    public static void ValidateSource(PdfDocument document, bool allowEncrypted = false)
+    public static void ValidateSource(PdfDocument document, bool allowEncrypted = false, bool allowAnnotations = false)
     {
         if (!allowEncrypted &&
             (document.SecuritySettings.IsEncrypted ||
@@ -507,7 +507,7 @@ public sealed class PdfSharpProcessor() : IDocumentProcessor, IPdfEngine, IToolE
         if (document.PageCount == 0)
             throw new UserOperationException("A PDF nem tartalmaz feldolgozható oldalt.");
         foreach (PdfPage page in document.Pages)
-            if (page.Elements.ContainsKey("/Annots") || page.Elements.ContainsKey("/AA"))
+            if (!allowAnnotations && page.Elements.ContainsKey("/Annots") || page.Elements.ContainsKey("/AA"))
                 throw new UserOperationException("A PDF megjegyzéseket, hivatkozásokat vagy interaktív elemeket tartalmaz. Ezek megőrzése még nem támogatott.");
     }
 

@@ -105,15 +105,7 @@ public sealed class PdfStudioProcessor : IDocumentProcessor
     /// </summary>
     public static void ValidateSource(PdfDocument document, bool requireExactlyOnePage = false)
     {
-        if (document.SecuritySettings.IsEncrypted || document.Internals.GetAllObjects().OfType<PdfDictionary>()
-                .Any(d => PdfSharpProcessor.FilterIs(d, "/Crypt") || PdfSharpProcessor.FilterIs(d, "/Standard") && d.Elements.ContainsKey("/O") && d.Elements.ContainsKey("/U")))
-            throw new UserOperationException("Titkosított PDF-et nem dolgozunk fel, akkor sem, ha jelszó nélkül megnyitható.");
-        foreach (var key in new[] { "/AcroForm", "/Perms", "/Collection", "/Names", "/Outlines", "/StructTreeRoot", "/OpenAction", "/AA", "/OCProperties", "/AF" })
-            if (document.Internals.Catalog.Elements.ContainsKey(key))
-                throw new UserOperationException("A PDF űrlapot, aláírást, könyvjelzőt, mellékletet vagy más összetett szerkezetet tartalmaz. Ezek megőrzéséhez ez a művelet még nem támogatott.");
-        if (document.PageCount == 0) throw new UserOperationException("A PDF nem tartalmaz feldolgozható oldalt.");
-        foreach (PdfPage page in document.Pages)
-            if (page.Elements.ContainsKey("/AA")) throw new UserOperationException("A PDF interaktív elemeket tartalmaz. Ezek megőrzése még nem támogatott.");
+        PdfSharpProcessor.ValidateSource(document, allowAnnotations: true);
         if (requireExactlyOnePage && document.PageCount != 1)
             throw new UserOperationException("Az oldalforrásnak pontosan egy oldalt kell tartalmaznia.");
     }
