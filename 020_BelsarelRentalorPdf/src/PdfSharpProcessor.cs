@@ -520,7 +520,7 @@ public sealed class PdfSharpProcessor() : IDocumentProcessor, IPdfEngine, IToolE
         return filter is PdfArray filters && filters.Elements.OfType<PdfName>().Any(value => value.Value == filterName);
     }
 
-    private static void SaveAndValidate(PdfDocument document, string path, int expectedPages,
+    internal static void SaveAndValidate(PdfDocument document, string path, int expectedPages,
         CancellationToken token, string? password = null)
     {
         token.ThrowIfCancellationRequested();

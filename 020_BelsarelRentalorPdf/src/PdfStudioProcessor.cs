@@ -82,15 +82,7 @@ public sealed class PdfStudioProcessor : IDocumentProcessor
                     Draw(page, planned.Annotations, plan.Numbering is { } numbering ? numbering.Start + index : null);
                 progress(20 + 70.0 * (index + 1) / plan.Pages.Count);
             }
-            token.ThrowIfCancellationRequested();
-            using (var stream = new FileStream(temporaryOutput, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None))
-            {
-                output.Save(stream, false);
-                stream.Flush(true);
-            }
-            using (var check = PdfReader.Open(temporaryOutput, PdfDocumentOpenMode.Import))
-                if (check.PageCount != plan.Pages.Count)
-                    throw new UserOperationException("A kimeneti PDF ellenőrzése sikertelen; az eredeti fájl változatlan maradt.");
+            PdfSharpProcessor.SaveAndValidate(output, temporaryOutput, plan.Pages.Count, token);
             progress(99);
             return new DocumentResult(1);
         }
