@@ -8,10 +8,8 @@ internal static partial class Program
 {
     static partial void JoinPdf()
     {
-        // First, ahead of the PDFium page engine that also claims pdf.merge/split/reorder/rotate (with a studio plan);
-        // the composer goes last, behind the editable studio that hands pdf.studio/pdf.edit on to it.
+        // First, ahead of the PDFium page engine that also claims pdf.merge/split/reorder/rotate (with a studio plan).
         Processors.Insert(0, new PdfSharpProcessor());
-        Processors.Add(new PdfStudioProcessor());
         Processors.Add(new PdfImageExtractionProcessor());
         Verbs["pdf-metadata"] = (a, t) => Task.FromResult<object?>(PdfSharpProcessor.ReadMetadata(a[0]));
         Verbs["engines"] = async (a, t) => await Task.WhenAll(Processors.OfType<IToolEngine>()

@@ -10,7 +10,7 @@ public sealed class RuntimeComponentPaths
     public string FfmpegDirectory => Path.GetDirectoryName(Resolve("BELSAREL_FFMPEG_PATH", "ffmpeg", "bin", "ffmpeg.exe"))!;
     public string SevenZipExecutablePath => Resolve("BELSAREL_7ZIP_PATH", "7-zip", "7z.exe");
     public string YtDlpExecutablePath => Resolve("BELSAREL_YTDLP_PATH", "yt-dlp", "yt-dlp.exe");
-    public string LibreOfficeExecutablePath => Resolve("BELSAREL_LIBREOFFICE_PATH", "libreoffice", "program", "soffice.exe");
+    public string LibreOfficeExecutablePath => Resolve("BELSAREL_LIBREOFFICE_PATH", "libreoffice", "program", "soffice.com");
     // Deno is optional: without it yt-dlp runs without a JavaScript runtime.
     public string? DenoExecutablePath => Resolve("BELSAREL_DENO_PATH", "deno", "deno.exe") is var path && File.Exists(path) ? path : null;
 

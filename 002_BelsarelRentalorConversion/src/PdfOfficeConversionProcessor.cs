@@ -449,7 +449,7 @@ public sealed class PdfOfficeConversionProcessor : IDocumentProcessor
 
 	private static void ValidateWordSource(PdfSharp.Pdf.PdfDocument document)
 	{
-		PdfStudioProcessor.ValidateSource(document, false);
+		PdfStudioProcessor.ValidateSource(document, true);
 		// By operator precedence this is /Crypt, or /Standard together with both /O and /U keys.
 		if (document.Internals.GetAllObjects().OfType<PdfDictionary>().Any(dictionary =>
 			HasFilter(dictionary, "/Crypt") || HasFilter(dictionary, "/Standard")

@@ -20,9 +20,9 @@ public sealed class ImageInspectionProcessor : IFileProcessor
         ResourceLimits.Disk = 0UL;
         ResourceLimits.Width = 20_000UL;
         ResourceLimits.Height = 20_000UL;
-        // Two images per list matches the two-frame ceiling checked after Ping, so longer files
-        // fail inside Ping.
-        ResourceLimits.ListLength = 2UL;
+        // ImageMagick accepts lists shorter than this limit, so three admits the two-frame ceiling
+        // checked after Ping, and longer files fail inside Ping.
+        ResourceLimits.ListLength = 3UL;
         ResourceLimits.Thread = 2UL;
     }
 

@@ -93,11 +93,11 @@ public sealed class PdfStudioProcessor : IDocumentProcessor
     /// <summary>
     /// The PDF checks of the other tools, except that page annotations may stay: the studio copies them with their
     /// pages, and its callers count them (OCR layer) or draw them (studio rendering). A studio page source
-    /// (requireExactlyOnePage) holds one page.
+    /// (requireExactlyOnePage) holds one page; allowEncrypted leaves the encryption check to the caller.
     /// </summary>
-    public static void ValidateSource(PdfDocument document, bool requireExactlyOnePage = false)
+    public static void ValidateSource(PdfDocument document, bool allowEncrypted = false, bool requireExactlyOnePage = false)
     {
-        PdfSharpProcessor.ValidateSource(document, allowAnnotations: true);
+        PdfSharpProcessor.ValidateSource(document, allowEncrypted, allowAnnotations: true);
         if (requireExactlyOnePage && document.PageCount != 1)
             throw new UserOperationException("Az oldalforrásnak pontosan egy oldalt kell tartalmaznia.");
     }

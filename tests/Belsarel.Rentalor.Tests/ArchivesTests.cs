@@ -108,6 +108,19 @@ public class ArchivesTests
         Assert.Contains("Windows szükséges", scan.Error);
     }
 
+    [Fact]
+    public void RefusalsOfToolsAndVerbsReachTheUserAsAMessage()
+    {
+        string dir = Rentalor.Folder(), a = Path.Combine(dir, "a.txt"), output = Path.Combine(dir, "out.zip");
+        File.WriteAllText(a, "alpha"); File.WriteAllText(output, "taken");
+        foreach (var (run, message) in new[] { (Rentalor.Run(null, "file.zip", output, a), "A kimenet már létezik."), (Rentalor.Run(null, "media-preview", a, "0", "1", "0", "8", "8", "1"), "Boolean") })
+        {
+            Assert.Equal(1, run.Code);
+            Assert.Contains(message, run.Error);
+            Assert.DoesNotContain(" at ", run.Error);
+        }
+    }
+
     private static void SevenZip(string directory, params string[] args)
     {
         var info = new ProcessStartInfo("/usr/bin/7zz") { WorkingDirectory = directory, RedirectStandardOutput = true };

@@ -11,7 +11,7 @@ internal static class Rentalor
         ["BELSAREL_FFMPEG_PATH"] = "/opt/rentalor-engines/ffmpeg/ffmpeg.exe",
         ["BELSAREL_7ZIP_PATH"] = "/opt/rentalor-engines/7zip/7z.exe",
         ["BELSAREL_YTDLP_PATH"] = "/opt/rentalor-engines/yt-dlp/yt-dlp.exe",
-        ["BELSAREL_LIBREOFFICE_PATH"] = "/opt/rentalor-engines/libreoffice/program/soffice.exe",
+        ["BELSAREL_LIBREOFFICE_PATH"] = "/opt/rentalor-engines/libreoffice/program/soffice.com",
     };
 
     public static (int Code, string Output, string Error) Run(string? input, params string[] args)
