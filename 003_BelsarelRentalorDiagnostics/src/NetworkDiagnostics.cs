@@ -98,7 +98,7 @@ public sealed class NetworkDiagnosticsService
                 var reply = await ping.SendPingAsync(address, TimeSpan.FromMilliseconds(timeoutMilliseconds), new byte[32], new PingOptions(hop, false), token).ConfigureAwait(false);
                 // A reply from the unspecified address carries no real responder and is shown as
                 // null.
-                var responder = reply.Address is { } current && !current.Equals(IPAddress.Any) ? current.ToString() : null;
+                var responder = reply.Address is { } current && !current.Equals(IPAddress.Any) && !current.Equals(IPAddress.IPv6Any) ? current.ToString() : null;
                 // Latency is measured around the whole call, so it includes local overhead, not
                 // only the round trip.
                 rows.Add(new(hop, responder, reply.Status is IPStatus.Success or IPStatus.TtlExpired ? timer.ElapsedMilliseconds : null, reply.Status.ToString()));

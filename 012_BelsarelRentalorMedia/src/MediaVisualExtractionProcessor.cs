@@ -194,15 +194,15 @@ public sealed partial class MediaVisualExtractionProcessor : IMediaProcessor
 	// A palette result, an animated GIF and a selected frame have different container contracts.
 	private async Task Verify(string output, bool gif, MediaOptions options, CancellationToken token)
 	{
-		var result = await runner.RunAsync(new(probe, ["-hide_banner", "-v", "error", "-print_format", "json", "-show_format", "-show_streams", output], TimeSpan.FromSeconds(20)), token).ConfigureAwait(false);
+		var result = await runner.RunAsync(new(probe, ["-hide_banner", "-v", "error", "-print_format", "json", "-count_frames", "-show_format", "-show_streams", output], TimeSpan.FromSeconds(20)), token).ConfigureAwait(false);
 		if (result.ExitCode != 0 || MediaInspectionService.ParseInspection(result.StandardOutput) is not { } document) throw new UserOperationException("A kimenet nem ellenőrizhető.");
 		if (gif)
 		{
 			var video = document.RootElement.GetProperty("streams").EnumerateArray().Where(stream => Text(stream, "codec_type") == "video").ToArray();
 			var size = new FileInfo(output).Length;
-			// The probe must report exactly one video stream with a numeric nb_frames, or this
-			// line throws.
-			var frames = int.Parse(Text(video.Single(), "nb_frames"), CultureInfo.InvariantCulture);
+			// The probe counts the decoded frames itself (nb_read_frames), since a GIF stream often
+			// reports no nb_frames. It must report exactly one video stream, or this line throws.
+			var frames = int.Parse(Text(video.Single(), "nb_read_frames"), CultureInfo.InvariantCulture);
 			// 134217728 bytes is 128 MiB, the same limit passed to FFmpeg as -fs. The fps filter
 			// rounds the clip's whole microseconds × fps to the nearest frame, halves upwards.
 			if (frames != (int)Math.Round(Math.Round(options.DurationSeconds * 1_000_000) * options.Fps / 1_000_000, MidpointRounding.AwayFromZero) || size is < 1 or > 134217728 ||

@@ -44,11 +44,13 @@ public static class OcrWorker
             // "osd".
             foreach ((string model, string hash) in new (string Name, string Digest)[] { ("eng","7D4322BD2A7749724879683FC3912CB542F19906C83BCC1A52132556427170B2"), ("hun","35067E7CFE102DCDC953F9A758FDFAA6296B17A1EE6D874EE780FA306430B9FB") })
             {
+                if (!File.Exists(Path.Combine(models, model + ".traineddata"))) return 3;
                 using FileStream stream = File.OpenRead(Path.Combine(models, model + ".traineddata"));
                 if (Convert.ToHexString(SHA256.HashData(stream)) != hash) return 3;
             }
             if (isPdf)
             {
+                if (!File.Exists(Path.Combine(models, "pdf.ttf"))) return 3;
                 using (FileStream stream = File.OpenRead(Path.Combine(models, "pdf.ttf")))
                 {
                     if (Convert.ToHexString(SHA256.HashData(stream)) != "C7845420925A23D88ED830A63957B8AF85A66A8DAF8D9FC90E843673B2EF1A59") return 3;
@@ -74,6 +76,7 @@ public static class OcrWorker
             TesseractEnviornment.CustomSearchPath = directory;
             if (isOrientation)
             {
+                if (!File.Exists(Path.Combine(models, "osd.traineddata"))) return 3;
                 using (FileStream stream = File.OpenRead(Path.Combine(models, "osd.traineddata")))
                     if (Convert.ToHexString(SHA256.HashData(stream)) != "9CF5D576FCC47564F11265841E5CA839001E7E6F38FF7F7AACF46D15A96B00FF") return 3;
                 using TesseractEngine detector = new(models, "osd", EngineMode.TesseractOnly);

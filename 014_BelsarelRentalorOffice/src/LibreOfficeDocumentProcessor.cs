@@ -145,6 +145,8 @@ try:
     margin = int(margin_text)
     fit = fit_text == '1'
     page_styles = document.StyleFamilies.getByName('PageStyles')
+    # Calc keeps its last visible sheet shown, so the selected sheets are shown before the others are hidden.
+    for index in selected: document.Sheets.getByName(names[index]).IsVisible = True
     for index, name in enumerate(names):
         sheet = document.Sheets.getByName(name)
         sheet.IsVisible = index in selected

@@ -97,9 +97,14 @@ internal static class PdfPreservingOperations
         // CreateNew throws if the output already exists, so an existing file is never overwritten.
         using (var target = new FileStream(output, FileMode.CreateNew, FileAccess.Write, FileShare.None))
         {
-            await candidate.CopyToAsync(target, token).ConfigureAwait(false);
-            // Flush(true) also flushes to disk before the result is reported.
-            target.Flush(true);
+            try
+            {
+                await candidate.CopyToAsync(target, token).ConfigureAwait(false);
+                // Flush(true) also flushes to disk before the result is reported.
+                target.Flush(true);
+            }
+            // A cancelled or failed write leaves no partial file behind.
+            catch { target.Dispose(); File.Delete(output); throw; }
         }
         token.ThrowIfCancellationRequested();
         return new DocumentResult(1);

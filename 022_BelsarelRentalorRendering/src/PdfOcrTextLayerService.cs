@@ -20,8 +20,7 @@ public sealed class PdfOcrTextLayerService
         var ocrBytes=new byte[(int)ocrLease.Stream.Length];await ocrLease.Stream.ReadExactlyAsync(ocrBytes,token).ConfigureAwait(false);
         byte[] contentStream=await PdfContentEditor.ExtractHiddenTextAsync(ocrBytes,token).ConfigureAwait(false);
         using var original=PdfReader.Open(sourceLease.Stream,PdfDocumentOpenMode.Modify);
-        // Only single-page studio sources are accepted here, so the page loop runs once.
-        PdfStudioProcessor.ValidateSource(original,requireExactlyOnePage:true);
+        PdfStudioProcessor.ValidateSource(original);
         using var layerStream=new MemoryStream(contentStream,false);
         using var layerDocument=PdfReader.Open(layerStream,PdfDocumentOpenMode.Import);
         // The form gets its own stream over the same bytes, separate from the one the import

@@ -150,19 +150,26 @@ public class RenderingTests
     {
         var dir = Rentalor.Folder();
         var pages = Directory.CreateDirectory(Path.Combine(dir, "pages")).FullName;
-        Json("pdf-render", Make(dir, "text.pdf", "Scanned invoice 2024"), pages, """{"dpi":150}""");
-        string png = Path.Combine(pages, "oldal_0001.png"), scan = Path.Combine(dir, "scan.pdf"), output = Path.Combine(dir, "out.pdf");
+        Json("pdf-render", Make(dir, "text.pdf", "Scanned invoice 2024", "Second receipt page"), pages, """{"dpi":150}""");
+        string[] pngs = [Path.Combine(pages, "oldal_0001.png"), Path.Combine(pages, "oldal_0002.png")];
+        string scan = Path.Combine(dir, "scan.pdf"), output = Path.Combine(dir, "out.pdf"), list = Path.Combine(dir, "pages.txt");
         using (var document = new PdfSharp.Pdf.PdfDocument())
         {
-            var page = document.AddPage();
-            page.Width = XUnit.FromPoint(612); page.Height = XUnit.FromPoint(792);
-            using (var graphics = XGraphics.FromPdfPage(page)) using (var image = XImage.FromFile(png)) graphics.DrawImage(image, 0, 0, 612, 792);
+            foreach (var png in pngs)
+            {
+                var page = document.AddPage();
+                page.Width = XUnit.FromPoint(612); page.Height = XUnit.FromPoint(792);
+                using (var graphics = XGraphics.FromPdfPage(page)) using (var image = XImage.FromFile(png)) graphics.DrawImage(image, 0, 0, 612, 792);
+            }
             document.Save(scan);
         }
-        using (var tesseract = Process.Start("tesseract", [png, Path.Combine(dir, "ocr"), "-l", "eng", "pdf"])) tesseract.WaitForExit();
-        Assert.Equal([""], Text(scan));
+        File.WriteAllLines(list, pngs);
+        using (var tesseract = Process.Start("tesseract", [list, Path.Combine(dir, "ocr"), "-l", "eng", "pdf"])) tesseract.WaitForExit();
+        Assert.Equal(["", ""], Text(scan));
         Json("pdf-ocr-merge", scan, Path.Combine(dir, "ocr.pdf"), output);
-        Assert.Contains("invoice", Text(output)[0]);
+        var text = Text(output);
+        Assert.Contains("invoice", text[0]);
+        Assert.Contains("receipt", text[1]);
     }
 
     [Theory]
@@ -227,7 +234,6 @@ public class RenderingTests
     [InlineData("pdf-render-page {0} 0 50 0 {1}/p.png", "előnézet beállítása érvénytelen")]
     [InlineData("pdf-render-page {0} 2 512 0 {1}/p.png", "nem nyitható meg előnézethez")]
     [InlineData("pdf-render {0} {1} {{\"dpi\":301}}", "36–300 DPI")]
-    [InlineData("pdf-ocr-merge {0} {3} {1}/o.pdf", "pontosan egy oldalt")]
     [InlineData("pdf-ocr-merge {3} {0} {1}/o.pdf", "nem kizárólag képet és rejtett szöveget")]
     [InlineData("pdf.compare {1} {0} {2}", "1–100 oldal")]
     public void PageAndSizeLimitsAreKept(string command, string message)
