@@ -63,8 +63,8 @@ public sealed class SevenZipArchiveProcessor(string workerExecutablePath, string
                 var level = options.Compression switch { ArchiveCompression.Fast => "1", ArchiveCompression.Maximum => "7", _ => "5" };
                 // The "*" wildcard packs the contents of the input working directory, so the
                 // archive holds only the staged copies.
-                var result1 = await new ProcessRunner().RunAsync(new ProcessRequest(encoderPath!, ["a", "-t7z", "-mx=" + level,"-m0=lzma2","-md=32m","-mmt=2","-ms=off","-bd","-y", result, "*"], TimeSpan.FromMinutes(30), input), token);
-                if (result1.ExitCode != 0 || !File.Exists(result)) throw new UserOperationException("A 7Z létrehozása nem sikerült.");
+                var encoderResult = await new ProcessRunner().RunAsync(new ProcessRequest(encoderPath!, ["a", "-t7z", "-mx=" + level,"-m0=lzma2","-md=32m","-mmt=2","-ms=off","-bd","-y", result, "*"], TimeSpan.FromMinutes(30), input), token);
+                if (encoderResult.ExitCode != 0 || !File.Exists(result)) throw new UserOperationException("A 7Z létrehozása nem sikerült.");
                 // The new archive is only published after the worker has extracted and CRC-checked
                 // it into a throwaway folder.
                 progress(70); await ExtractWorkerAsync(result, Path.Combine(work, "verified"), token); token.ThrowIfCancellationRequested(); File.Move(result, output);
@@ -79,7 +79,7 @@ public sealed class SevenZipArchiveProcessor(string workerExecutablePath, string
     {
         // Extraction runs in a separate process with a 1 GiB memory cap and a 5-minute limit, started by the "GO" line, so
         // an archive that exhausts resources only kills the worker.
-        var process = new ProcessRunner(); var result = await process.RunAsync(new ProcessRequest(Path.GetFullPath(workerPath), ["--7z-worker", source, output], TimeSpan.FromMinutes(5), AppContext.BaseDirectory, MemoryLimit: 1024L * 1024 * 1024) { StandardInput = new MemoryStream("GO\n"u8.ToArray()) }, token);
+        var result = await new ProcessRunner().RunAsync(new ProcessRequest(Path.GetFullPath(workerPath), ["--7z-worker", source, output], TimeSpan.FromMinutes(5), AppContext.BaseDirectory, MemoryLimit: 1024L * 1024 * 1024) { StandardInput = new MemoryStream("GO\n"u8.ToArray()) }, token);
         if (result.ExitCode != 0 || !Directory.Exists(output)) throw new UserOperationException("A 7Z ellenőrzése vagy kibontása nem sikerült. Sérült, titkosított, túl nagy vagy nem biztonságos archívum.");
     }
 }

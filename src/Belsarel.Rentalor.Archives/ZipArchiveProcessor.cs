@@ -113,7 +113,7 @@ public sealed class ZipArchiveProcessor : IArchiveProcessor
                         // are counted again here. This stops a lying header from writing past the
                         // per-entry or total limits. The CRC-32 is updated as bytes arrive, using
                         // the reflected polynomial table below.
-                        while ((read = await reader.ReadAsync(buffer, token).ConfigureAwait(false)) != 0) { decompressed += read; written += read; if (decompressed > entry.Length || decompressed > MaxEntry || written > MaxTotal) throw new UserOperationException("A ZIP kibontott mérete eltér a fejlécétől."); foreach (byte b in buffer.AsSpan(0, read)) crc = (crc >> 8) ^ CrcTable[(int)((crc ^ b) & 0xff)]; await output.WriteAsync(buffer.AsMemory(0, read), token).ConfigureAwait(false); }
+                        while ((read = await reader.ReadAsync(buffer, token).ConfigureAwait(false)) != 0) { decompressed += read; written += read; if (decompressed > entry.Length || decompressed > MaxEntry || written > MaxTotal) throw new UserOperationException("A ZIP kibontott mérete eltér a fejlécétől."); foreach (byte b in buffer.AsSpan(0, read)) crc = (crc >> 8) ^ CrcTable[(crc ^ b) & 0xff]; await output.WriteAsync(buffer.AsMemory(0, read), token).ConfigureAwait(false); }
                         // The CRC starts at all ones and is inverted at the end, as ZIP's CRC-32
                         // requires.
                         if (decompressed != entry.Length || ~crc != entry.Crc32) throw new UserOperationException("A ZIP CRC-ellenőrzése sikertelen; sérült archívum.");
