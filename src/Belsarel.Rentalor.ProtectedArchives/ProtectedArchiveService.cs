@@ -100,7 +100,7 @@ public sealed class ProtectedArchiveService
             var request = JsonSerializer.SerializeToUtf8Bytes(
                 new WorkerRequest(operation, localSources, result, encoder));
             // Caps the request at 4 MiB (4194304 bytes), the total of all serialized paths.
-            if (request.Length > 4194304)
+            if (request.Length > ProtectedArchiveWorker.MaximumRequestBytes)
                 throw new UserOperationException("A bemeneti fájlnevek összesen túl hosszúak.");
 
             var info = new ProcessStartInfo(worker)

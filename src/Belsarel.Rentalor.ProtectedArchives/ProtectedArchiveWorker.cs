@@ -14,7 +14,7 @@ namespace Belsarel.Rentalor.ProtectedArchives;
 /// </summary>
 public static class ProtectedArchiveWorker
 {
-    private const int MaximumRequestBytes = 4194304;
+    internal const int MaximumRequestBytes = 4194304;
     private const int MaximumPasswordBytes = 4096;
 
     public static int Run(string[] args)
