@@ -111,20 +111,19 @@ public sealed class PdfOfficeConversionProcessor : IDocumentProcessor
 		List<ExtractedPage> pages;
 		if (toolId == "office.pdf_excel" && studioPlan is not null)
 		{
-			ExcelStudioPlan plan = studioPlan;
 			// The plan must carry the hash of the exact bytes used for the preview. Otherwise the
 			// edited rows could be applied to a table that has since changed.
-			ValidateStudioPlan(plan, bytes);
+			ValidateStudioPlan(studioPlan, bytes);
 			// The null-forgiving accesses rely on ValidateStudioPlan, which has already failed
 			// when TableSelection or EditedRows is null.
-			PdfTableSelection selection = plan.TableSelection!;
+			PdfTableSelection selection = studioPlan.TableSelection!;
 			ExtractedPage selected = FilterRegion(
 				ReadPages(bytes, false, progress, token, selection.PageIndex).Single(),
 				selection);
 			ValidateTable(selected);
 			// The Excel output uses the user's edited cells. The extracted region only proves that
 			// a valid table is still there.
-			pages = [ReplaceRows(selected, plan.EditedRows!)];
+			pages = [ReplaceRows(selected, studioPlan.EditedRows!)];
 		}
 		else
 		{
@@ -192,15 +191,15 @@ public sealed class PdfOfficeConversionProcessor : IDocumentProcessor
 					for (int index = 0; index < layout.PageCount; index++)
 					{
 						if (onlyPageIndex is not null && index != onlyPageIndex.Value) continue;
-						PdfSharp.Pdf.PdfPage padded = layout.Pages[index];
+						PdfSharp.Pdf.PdfPage page = layout.Pages[index];
 						token.ThrowIfCancellationRequested();
-						PdfSharp.Pdf.PdfRectangle media = padded.MediaBox;
+						PdfSharp.Pdf.PdfRectangle media = page.MediaBox;
 						// When /CropBox is absent the media box is the visible area. Any rotation,
 						// or any edge differing by more than 0.01 pt, is rejected because
 						// coordinates are used unrotated and uncropped.
-						PdfSharp.Pdf.PdfRectangle clip = padded.Elements.ContainsKey("/CropBox")
-							? padded.CropBox : media;
-						if (padded.Rotate != 0 ||
+						PdfSharp.Pdf.PdfRectangle clip = page.Elements.ContainsKey("/CropBox")
+							? page.CropBox : media;
+						if (page.Rotate != 0 ||
 							Math.Abs(media.X1 - clip.X1) > .01 || Math.Abs(media.Y1 - clip.Y1) > .01 ||
 							Math.Abs(media.X2 - clip.X2) > .01 || Math.Abs(media.Y2 - clip.Y2) > .01)
 							Fail("Elforgatott vagy vágott oldalkeretű PDF-konverzió még nem támogatott.");
