@@ -16,7 +16,7 @@ public static class DocumentContourDetector
         var histogram=new int[256]; foreach(var v in gray)histogram[v]++; double sum=Enumerable.Range(0,256).Sum(i=>(double)i*histogram[i]); double wb=0,best=0;int sb=0,thr=0;
         // Otsu threshold: picks the split t that maximises between-class variance sb*wf*(mean
         // difference)^2, so pixels at or below thr form one class.
-        for(int t=0;t<255;t++){sb+=histogram[t];wb+=t*histogram[t];int wf=gray.Length-sb;if(sb==0||wf==0)continue;double m=wb/sb-(sum-wb)/wf;double var=(double)sb*wf*m*m;if(var>best){best=var;thr=t;}}
+        for(int t=0;t<255;t++){sb+=histogram[t];wb+=t*histogram[t];int wf=gray.Length-sb;if(sb==0||wf==0)continue;double m=wb/sb-(sum-wb)/wf;double variance=(double)sb*wf*m*m;if(variance>best){best=variance;thr=t;}}
         // The best variance is normalised by the squared pixel count, so 120 is roughly the
         // squared mean gap weighted by class shares; flatter images have no usable page edge.
         if(best/((double)gray.Length*gray.Length)<120)return(null,0);
@@ -67,7 +67,7 @@ public static class DocumentContourDetector
                 var ordered=Enumerable.Range(0,4).Select(i=>quad[(first+i)%4]).ToArray();
                 var candidate=new DocumentQuad(ordered[0],ordered[1],ordered[2],ordered[3]);
                 try{candidate.Validate(width,height);}catch{continue;}
-                double contrast=0;bool cornerLocal=true;
+                double contrast=0;bool edgesStrong=true;
                 for(int e=0;e<4;e++)
                 {
                     var a=ordered[e];var b=ordered[(e+1)%4];double len=DocumentQuad.Distance(a,b);
@@ -77,16 +77,16 @@ public static class DocumentContourDetector
                     for(int step=2;step<19;step++)
                     {
                         double t=step/20.0,x=a.X+(b.X-a.X)*t,y=a.Y+(b.Y-a.Y)*t;
-                        double diff=Math.Abs(Outside(x+nx*3,y+ny*3)-Outside(x-nx*3,y-ny*3));contrast+=diff;if(diff>=18)strong++;
+                        double diff=Math.Abs(GrayAt(x+nx*3,y+ny*3)-GrayAt(x-nx*3,y-ny*3));contrast+=diff;if(diff>=18)strong++;
                     }
-                    if(strong<12)cornerLocal=false;
+                    if(strong<12)edgesStrong=false;
                 }
-                if(!cornerLocal)continue;
+                if(!edgesStrong)continue;
                 // Weights: shape fit 0.5, edge contrast 0.3 (saturating at 6800, about 100 per
                 // sample over 68 samples), size 0.2 (saturating at half the image).
                 double score=.5*(quadArea/hullArea)+.3*Math.Min(1,contrast/6800)+.2*Math.Min(1,quadArea/(gray.Length*.5));
                 if(score>bestScore){bestScore=score;bestQuad=candidate;}
-                int Outside(double px,double py)=>gray[Math.Clamp((int)Math.Round(py),0,height-1)*width+Math.Clamp((int)Math.Round(px),0,width-1)];
+                int GrayAt(double px,double py)=>gray[Math.Clamp((int)Math.Round(py),0,height-1)*width+Math.Clamp((int)Math.Round(px),0,width-1)];
             }
         }
         return(bestQuad,bestScore);

@@ -32,8 +32,8 @@ public sealed class DocumentEdgeService
         var result=preview.PixelWidth>=32&&preview.PixelHeight>=32?DocumentContourDetector.Detect(gray,preview.PixelWidth,preview.PixelHeight,token):(null,0);
         // Maps endpoints onto endpoints: preview pixel 0 and width-1 become full pixel 0 and
         // fullWidth-1.
-        DocumentPoint P(DocumentPoint p)=>new(p.X*(fullWidth-1)/(preview.PixelWidth-1),p.Y*(fullHeight-1)/(preview.PixelHeight-1));
-        var quad=result.Quad is null?null:new DocumentQuad(P(result.Quad.TopLeft),P(result.Quad.TopRight),P(result.Quad.BottomRight),P(result.Quad.BottomLeft));
+        DocumentPoint ToFullResolution(DocumentPoint p)=>new(p.X*(fullWidth-1)/(preview.PixelWidth-1),p.Y*(fullHeight-1)/(preview.PixelHeight-1));
+        var quad=result.Quad is null?null:new DocumentQuad(ToFullResolution(result.Quad.TopLeft),ToFullResolution(result.Quad.TopRight),ToFullResolution(result.Quad.BottomRight),ToFullResolution(result.Quad.BottomLeft));
         return new DocumentEdgeAnalysis(preview,fullWidth,fullHeight,quad,result.Confidence,quad is null?"Nem találtunk megbízható négy dokumentumszélt. Jelöld ki kézzel a sarkokat.":"Négy sarok javasolva. Ellenőrizd és szükség esetén igazítsd a jelölőket.",hash);
     },token);
 
@@ -51,7 +51,7 @@ public sealed class DocumentEdgeService
         using var image=new MagickImage(normalized,MagickFormat.Png);
         // Width and height are compared too, so corner coordinates are only applied to the image
         // they were marked on.
-        if(options.SourceWidth!=0&&((long)image.Width!=options.SourceWidth||(long)image.Height!=options.SourceHeight))throw new UserOperationException("A forrás képmérete eltér a sarokjelöléstől. Válaszd ki újra a képet.");
+        if(options.SourceWidth!=0&&(image.Width!=options.SourceWidth||image.Height!=options.SourceHeight))throw new UserOperationException("A forrás képmérete eltér a sarokjelöléstől. Válaszd ki újra a képet.");
         var (width,height)=options.Corners.Validate((int)image.Width,(int)image.Height);progress(25);token.ThrowIfCancellationRequested();
         // Alpha is flattened onto white and virtual pixels are white so areas outside the source
         // fill white instead of transparent or edge-smeared.
