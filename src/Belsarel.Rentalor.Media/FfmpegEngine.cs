@@ -27,11 +27,10 @@ public sealed class FfmpegEngine : IMediaProcessor, IVideoEngine, IAudioEngine
 
 	public FfmpegEngine(string? engineDirectory = null)
 	{
-		var full = Path.GetFullPath(engineDirectory
+		directory = Path.GetFullPath(engineDirectory
 			?? RuntimeComponentPaths.Current.FfmpegDirectory);
-		directory = full;
-		executable = Path.Combine(full, "ffmpeg.exe");
-		probe = Path.Combine(full, "ffprobe.exe");
+		executable = Path.Combine(directory, "ffmpeg.exe");
+		probe = Path.Combine(directory, "ffprobe.exe");
 	}
 
 	public bool CanProcess(string toolId) => Capability.Operations.Contains(toolId);
@@ -239,8 +238,8 @@ public sealed class FfmpegEngine : IMediaProcessor, IVideoEngine, IAudioEngine
 						// 90 fok az óramutató járásával egyező irány; annak tükrözött párja a 270 fok.
 						? (options.Rotation == 90 ? "transpose=1," : options.Rotation == 180 ? "hflip,vflip," : "transpose=2,") : "";
 				// A H.264 és a VP9 is páros méretű képkockát vár el.
-			var map = filter + "pad=ceil(iw/2)*2:ceil(ih/2)*2";
-			arguments.AddRange(["-map", "0:v:0", "-vf", map,
+			var videoFilter = filter + "pad=ceil(iw/2)*2:ceil(ih/2)*2";
+			arguments.AddRange(["-map", "0:v:0", "-vf", videoFilter,
 				"-pix_fmt", "yuv420p", "-c:v", options.Format == MediaFormat.Webm ? "libvpx-vp9" : runtime.H264Encoder,
 				"-b:v", $"{options.VideoBitrateKbps}k"]);
 			if (options.Format == MediaFormat.Webm) arguments.AddRange(["-deadline", "good", "-cpu-used", "4"]);

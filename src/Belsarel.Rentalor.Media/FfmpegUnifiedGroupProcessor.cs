@@ -293,8 +293,8 @@ public sealed partial class FfmpegUnifiedGroupProcessor : IMediaGroupProcessor
         double last = start;
         var result = await runner.RunAsync(new ProcessRequest(executable, args, TimeSpan.FromHours(24), null, 16_384, line =>
         {
-            if (!line.StartsWith("out_time_us=", StringComparison.Ordinal) || !long.TryParse(line.AsSpan("out_time_us=".Length), NumberStyles.Integer, CultureInfo.InvariantCulture, out var use)) return;
-            double out_time = Math.Clamp(start + span * use / 1_000_000 / duration, start, start + span);
+            if (!line.StartsWith("out_time_us=", StringComparison.Ordinal) || !long.TryParse(line.AsSpan("out_time_us=".Length), NumberStyles.Integer, CultureInfo.InvariantCulture, out var microseconds)) return;
+            double out_time = Math.Clamp(start + span * microseconds / 1_000_000 / duration, start, start + span);
             if (out_time > last)
             {
                 last = out_time;

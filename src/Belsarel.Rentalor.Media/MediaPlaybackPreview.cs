@@ -22,11 +22,11 @@ public sealed class MediaPlaybackPreview:IDisposable
   // Each preview gets its own directory so Dispose can delete the file and that directory
   // together.
   string directory=Path.Combine(Path.GetTempPath(),"rentalor-playback-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(directory);var preview=new MediaPlaybackPreview(Path.Combine(directory,"preview.m4a"));
-  try{string input=MediaInspectionService.Demuxer(Path.GetExtension(source));
+  try{string demuxer=MediaInspectionService.Demuxer(Path.GetExtension(source));
    // The demuxer is forced from the file extension instead of being probed from the content.
-   var arguments=new List<string>(12){"-v","error","-nostdin","-n","-max_alloc","268435456","-threads","2","-protocol_whitelist","file","-f",input};
+   var arguments=new List<string>(12){"-v","error","-nostdin","-n","-max_alloc","268435456","-threads","2","-protocol_whitelist","file","-f",demuxer};
    // Turns off data references and absolute-path lookup when the mov demuxer is used.
-   if(input=="mov")arguments.AddRange(["-enable_drefs","0","-use_absolute_path","0"]);
+   if(demuxer=="mov")arguments.AddRange(["-enable_drefs","0","-use_absolute_path","0"]);
    arguments.AddRange(["-ss",start.ToString("0.######",CultureInfo.InvariantCulture),"-i",source,"-t",(end-start).ToString("0.######",CultureInfo.InvariantCulture),"-map","0:a:0","-vn","-sn","-dn","-map_metadata","-1","-map_chapters","-1","-ac","2","-ar","48000","-c:a","aac","-b:a","128k","-fs","536870912","-movflags","+faststart","-f","mp4",preview.FilePath]);
    var result=await new ProcessRunner().RunAsync(new ProcessRequest(Path.Combine(engine,"ffmpeg.exe"),arguments,TimeSpan.FromMinutes(10),null,8192),token).ConfigureAwait(false);
    if(result.ExitCode!=0)throw new UserOperationException("A hangelőnézet nem készíthető el.");
@@ -59,9 +59,9 @@ public sealed class MediaPlaybackPreview:IDisposable
    // Each side is capped at both the source size and 960x540, so frames are only ever shrunk, and
    // padding rounds them up to even sizes, which yuv420p needs.
    string filter=$"fps={fps},scale=w='min(iw,{Math.Min(960,width)})':h='min(ih,{Math.Min(540,height)})':force_original_aspect_ratio=decrease,pad=ceil(iw/2)*2:ceil(ih/2)*2";
-   string input=MediaInspectionService.Demuxer(Path.GetExtension(source));
-   var arguments=new List<string>(12){"-v","error","-nostdin","-n","-max_alloc","268435456","-threads","2","-protocol_whitelist","file","-f",input};
-   if(input=="mov")arguments.AddRange(["-enable_drefs","0","-use_absolute_path","0"]);
+   string demuxer=MediaInspectionService.Demuxer(Path.GetExtension(source));
+   var arguments=new List<string>(12){"-v","error","-nostdin","-n","-max_alloc","268435456","-threads","2","-protocol_whitelist","file","-f",demuxer};
+   if(demuxer=="mov")arguments.AddRange(["-enable_drefs","0","-use_absolute_path","0"]);
    arguments.AddRange(["-ss",Seconds(start),"-i",source,"-t",Seconds(end-start),"-map",$"0:{video.Index}"]);
    // The trailing "?" makes the audio map optional, so sources with no audio stream still encode.
    if(silent)arguments.Add("-an"); else arguments.AddRange(["-map","0:a:0?","-c:a","aac","-b:a","96k"]);

@@ -21,11 +21,10 @@ public sealed partial class MediaVisualExtractionProcessor : IMediaProcessor
 
 	public MediaVisualExtractionProcessor(string? engineDirectory = null)
 	{
-		var full = Path.GetFullPath(engineDirectory ?? RuntimeComponentPaths.Current.FfmpegDirectory);
-		directory = full;
-		executable = Path.Combine(full, "ffmpeg.exe");
-		probe = Path.Combine(full, "ffprobe.exe");
-		inspection = new MediaInspectionService(full);
+		directory = Path.GetFullPath(engineDirectory ?? RuntimeComponentPaths.Current.FfmpegDirectory);
+		executable = Path.Combine(directory, "ffmpeg.exe");
+		probe = Path.Combine(directory, "ffprobe.exe");
+		inspection = new MediaInspectionService(directory);
 	}
 
 	/// <inheritdoc/>
@@ -72,7 +71,7 @@ public sealed partial class MediaVisualExtractionProcessor : IMediaProcessor
 		var demuxer = MediaInspectionService.Demuxer(Path.GetExtension(source));
 		// The source stays open with FileShare.Read, so no other process can open it for writing
 		// while it is inspected and decoded.
-		using var viewer = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read);
+		using var sourceLease = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read);
 		var details = await inspection.InspectVerifiedAsync(source, runtime, cancellationToken).ConfigureAwait(false);
 		var video = details.Streams.FirstOrDefault(stream => stream.Kind == "video" && !stream.IsAttachedPicture) ?? throw new UserOperationException("A fájl nem tartalmaz mozgóképsávot.");
 		// The product is widened to long so that two large int dimensions cannot overflow before
