@@ -46,9 +46,9 @@ internal static class LegacyBinaryGuard {
         }
         offset += 2 + U16(word, offset) * 2;
         offset += 2 + U16(word, offset) * 4;
-        ushort lw = U16(word, offset);
+        ushort fcLcbCount = U16(word, offset);
         offset += 2;
-        if (lw is < 0x005D or > 0x0100 || offset + lw * 8 > word.Length)
+        if (fcLcbCount is < 0x005D or > 0x0100 || offset + fcLcbCount * 8 > word.Length)
             Fail("A DOC FIB táblája nem támogatott.");
         foreach (int index in new[] { 0x14, 0x18, 0x1A, 0x55 })
             if (!Part(index).IsEmpty)
@@ -64,8 +64,8 @@ internal static class LegacyBinaryGuard {
             int chars = (count + 1) * 4;
             for (int i = 0; i < count; i++)
                 if ((span[chars + i * 2] & 0x1F) == 0x13) {
-                    byte ft = span[chars + i * 2 + 1];
-                    if (ft is 0x00 or 0x01 or 0x24 or 0x28 or 0x2D or 0x2E or 0x30 or 0x33 or 0x37 or 0x38 or 0x3A or 0x43 or 0x44 or 0x51 or 0x57 or 0x58 or 0x5B || ft > 0x60)
+                    byte fieldType = span[chars + i * 2 + 1];
+                    if (fieldType is 0x00 or 0x01 or 0x24 or 0x28 or 0x2D or 0x2E or 0x30 or 0x33 or 0x37 or 0x38 or 0x3A or 0x43 or 0x44 or 0x51 or 0x57 or 0x58 or 0x5B || fieldType > 0x60)
                         Fail("Külső tartalomra, makróra vagy objektumra hivatkozó Word-mező nem támogatott.");
                 }
         }

@@ -281,9 +281,8 @@ public sealed class LegacyOfficePdfProcessor(
                 LegacyOfficeDocumentProcessor.CheckPath(legacyOutput, true);
                 using (var document = PdfReader.Open(legacyOutput, PdfDocumentOpenMode.Import))
                 {
-                    var legacyPageCount = document.PageCount;
                     // Output with no pages or more than 2000 pages is refused.
-                    if (legacyPageCount is < 1 or > 2000)
+                    if (document.PageCount is < 1 or > 2000)
                     {
                         throw new UserOperationException("A PDF legfeljebb 2000 oldalas lehet.");
                     }
