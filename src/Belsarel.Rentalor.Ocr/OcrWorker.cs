@@ -129,7 +129,7 @@ public static class OcrWorker
         return materiallyBetter || saferComparableResult ? second : first;
     }
     private static int CountContentCharacters(string text) => text.Count(char.IsLetterOrDigit);
-    private static int CreateSearchable(string directory, string outputPath, string models, string basis, string language, int dpi)
+    private static int CreateSearchable(string directory, string outputPath, string models, string baseDirectory, string language, int dpi)
     {
         // Ordinal sorting gives a stable page order regardless of culture, so "p10" comes before
         // "p2".
@@ -154,7 +154,7 @@ public static class OcrWorker
         string temporary = temporaryBase + ".pdf";
         try
         {
-            TesseractEnviornment.CustomSearchPath = basis;
+            TesseractEnviornment.CustomSearchPath = baseDirectory;
             using (TesseractEngine engine = new(models, language, EngineMode.LstmOnly))
             using (IResultRenderer renderer = ResultRenderer.CreatePdfRenderer(temporaryBase, models, false))
             {
