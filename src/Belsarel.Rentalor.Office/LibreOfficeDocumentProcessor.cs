@@ -59,7 +59,7 @@ public sealed class LibreOfficeDocumentProcessor : IDocumentProcessor, IOfficeEn
         // range.
         if (source.Length is <= 0 or > 209_715_200) { throw new UserOperationException("Az Office-fájl legfeljebb 200 MiB lehet és nem lehet üres."); }
         // HTML has a tighter 2 MiB limit (2_097_152 bytes).
-        if (toolId == "office.html_pdf" && source.Length > 2_097_152) { throw new UserOperationException("A HTML-fájl legfeljebb 2 MiB lehet."); }
+        if (toolId == "office.html_pdf" && source.Length > OfflineHtmlGuard.MaximumBytes) { throw new UserOperationException("A HTML-fájl legfeljebb 2 MiB lehet."); }
         var bytes = new byte[(int)source.Length];
         await source.ReadExactlyAsync(bytes, token).ConfigureAwait(false);
         if (toolId == "office.html_pdf") { bytes = await OfflineHtmlGuard.NormalizeAsync(bytes, token).ConfigureAwait(false); }
@@ -176,12 +176,12 @@ finally:
 """, new UTF8Encoding(false), token).ConfigureAwait(false);
                 // Both python.exe and soffice.exe must sit in the same directory as the configured
                 // executable.
-                string pythonWorkingDirectory = Path.Combine(Path.GetDirectoryName(executable)!, "python.exe");
+                string pythonExecutable = Path.Combine(Path.GetDirectoryName(executable)!, "python.exe");
                 string officeCommand = Path.Combine(Path.GetDirectoryName(executable)!, "soffice.exe");
                 // Margins go from millimetres to hundredths of a millimetre, the unit the script
                 // writes into the page style (12.5 mm gives 1250). The script writes input.pdf,
                 // the same path the check below reads.
-                result = await run(new ProcessRequest(pythonWorkingDirectory, ["-B", planFile, officeCommand, profile, input, Path.Combine(work, "input.pdf"), string.Join(',', plan.SelectedWorksheetIndexes), plan.Orientation == ExcelPageOrientation.Landscape ? "1" : "0", ((int)Math.Round(plan.MarginMillimeters * 100)).ToString(CultureInfo.InvariantCulture), plan.FitAllColumns ? "1" : "0"], TimeSpan.FromMinutes(3), work, 8192, Environment: new Dictionary<string, string> { ["PYTHONDONTWRITEBYTECODE"] = "1" }), token).ConfigureAwait(false);
+                result = await run(new ProcessRequest(pythonExecutable, ["-B", planFile, officeCommand, profile, input, Path.Combine(work, "input.pdf"), string.Join(',', plan.SelectedWorksheetIndexes), plan.Orientation == ExcelPageOrientation.Landscape ? "1" : "0", ((int)Math.Round(plan.MarginMillimeters * 100)).ToString(CultureInfo.InvariantCulture), plan.FitAllColumns ? "1" : "0"], TimeSpan.FromMinutes(3), work, 8192, Environment: new Dictionary<string, string> { ["PYTHONDONTWRITEBYTECODE"] = "1" }), token).ConfigureAwait(false);
             }
             // This check runs after the process returns, so a cancelled run never publishes its
             // PDF.
@@ -252,13 +252,13 @@ finally:
                         // Only spreadsheetml "f" elements inside xl/worksheets/ are exempt, and
                         // only when formulas are allowed. Any other "f" element is still rejected
                         // below.
-                        bool legacyExcelHyperlink = allowInternalExcelFormulas && name.StartsWith("xl/worksheets/", StringComparison.Ordinal)
+                        bool allowedExcelFormula = allowInternalExcelFormulas && name.StartsWith("xl/worksheets/", StringComparison.Ordinal)
                             && element.Name.NamespaceName == "http://schemas.openxmlformats.org/spreadsheetml/2006/main" && element.Name.LocalName == "f";
                         if (element.Name.LocalName == "encryption-data" || element.Name.LocalName is "dde-link" or "dde-connection" or "script"
                             || element.Attributes().Any(a => a.Name.LocalName == "TargetMode" && a.Value.Equals("External", StringComparison.OrdinalIgnoreCase)))
                         { throw new UserOperationException("Védett dokumentum vagy külső hivatkozás nem támogatott."); }
                         if (element.Name.LocalName is "instrText" or "fldSimple" or "fldChar" or "formula" or "database-range" or "table-source" or "dde-source"
-                            || element.Name.LocalName.EndsWith("Formula", StringComparison.OrdinalIgnoreCase) || (element.Name.LocalName == "f" && !legacyExcelHyperlink)
+                            || element.Name.LocalName.EndsWith("Formula", StringComparison.OrdinalIgnoreCase) || (element.Name.LocalName == "f" && !allowedExcelFormula)
                             || element.Attributes().Any(a => a.Name.LocalName is "formula" or "connection" or "connection-string" or "source-url"))
                         { throw new UserOperationException("Mezőt, képletet vagy adatkapcsolatot tartalmazó dokumentum ebben a kiadásban nem importálható."); }
                         foreach (var target in element.Attributes().Where(a => a.Name.LocalName == "Target"))
