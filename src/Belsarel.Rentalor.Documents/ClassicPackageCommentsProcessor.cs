@@ -116,7 +116,7 @@ internal static class ClassicPackageCommentsProcessor
 
                 foreach (byte b in chunk.AsSpan(0, read))
                     crc =
-                        OfficeCommentsProcessor.CrcTable[(int)((crc ^ b) & 255)] ^ (crc >> 8);
+                        OfficeCommentsProcessor.CrcTable[(crc ^ b) & 255] ^ (crc >> 8);
 
                 memory.Write(chunk, 0, read);
             }
@@ -212,13 +212,13 @@ internal static class ClassicPackageCommentsProcessor
             }
         }
 
-        string main2 = excel
+        string expectedMainType = excel
             ? "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml"
             : "application/vnd.openxmlformats-officedocument.presentationml.presentation.main+xml";
 
         // At most one author list is allowed, so the later check can require exactly one author
         // list whenever presentation comments exist.
-        if (!overrides.TryGetValue(mainPart, out string? mainType) || mainType != main2 ||
+        if (!overrides.TryGetValue(mainPart, out string? mainType) || mainType != expectedMainType ||
             sourceAuthors.Count > 1)
             Fail("Nem támogatott fődokumentum- vagy megjegyzésszerző-típus.");
 
@@ -226,16 +226,16 @@ internal static class ClassicPackageCommentsProcessor
 
         int mainRelations = 0;
 
-        foreach (var relation in documents.Where(p => p.Key.EndsWith(".rels", StringComparison.OrdinalIgnoreCase)))
+        foreach (var relsPart in documents.Where(p => p.Key.EndsWith(".rels", StringComparison.OrdinalIgnoreCase)))
         {
-            if (relation.Value.Root?.Name != Rel + "Relationships")
+            if (relsPart.Value.Root?.Name != Rel + "Relationships")
                 Fail("Hibás Office-kapcsolatlista.");
 
             var identifiers = new HashSet<string>(StringComparer.Ordinal);
 
-            string owner = Owner(relation.Key);
+            string owner = Owner(relsPart.Key);
 
-            foreach (var element in relation.Value.Root.Elements())
+            foreach (var element in relsPart.Value.Root.Elements())
             {
                 string? id = (string?)element.Attribute("Id");
 
@@ -255,15 +255,13 @@ internal static class ClassicPackageCommentsProcessor
 
                 string? targetPart = mode == "External" ? null : Resolve(owner, target);
 
-                var relationship = new Relation(relation.Key, owner,
-                    id, type, targetPart, element);
-
-                relations.Add(relationship);
+                relations.Add(new Relation(relsPart.Key, owner,
+                    id, type, targetPart, element));
 
                 // The package must have exactly one officeDocument relationship, and it must point
                 // at the expected main part. That is what makes the extension-based choice between
                 // workbook and presentation consistent.
-                if (relation.Key == "_rels/.rels" && IsType(type, "officeDocument"))
+                if (relsPart.Key == "_rels/.rels" && IsType(type, "officeDocument"))
                 {
                     if (targetPart != mainPart)
                         Fail("Nem szabványos fődokumentum-elhelyezés.");
@@ -351,9 +349,9 @@ internal static class ClassicPackageCommentsProcessor
             if (relations.Where(r => r.Owner == part).ToArray().Length != 0)
                 Fail("Mellékletet vagy ismeretlen kapcsolatot tartalmazó megjegyzés nem tisztítható.");
 
-            string legacyRelations = RelsPath(part);
+            string partRelations = RelsPath(part);
 
-            if (contents.ContainsKey(legacyRelations)) _ = removed.Add(legacyRelations);
+            if (contents.ContainsKey(partRelations)) _ = removed.Add(partRelations);
         }
 
         if (excel)

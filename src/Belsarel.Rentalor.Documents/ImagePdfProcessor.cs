@@ -41,7 +41,7 @@ public sealed class ImagePdfProcessor(IFileProcessor? imageProcessor = null) : I
         {
             token.ThrowIfCancellationRequested();
             using MemoryStream png = new();
-            await imageProcessor.ProcessAsync("image.convert", sourcePaths[index], png,
+            await imageProcessor.ProcessAsync(ToolIds.ImageConvert, sourcePaths[index], png,
                 new ImageOptions { Format = ImageOutputFormat.Png }, value => progress(5 + (75 * (index + value / 100.0) / sourcePaths.Count)), token).ConfigureAwait(false);
             token.ThrowIfCancellationRequested();
             png.Position = 0;
