@@ -23,7 +23,7 @@ public sealed class PdfImageExtractionProcessor : IDocumentProcessor {
             bool jpeg=ValidateImage(image,page.Number,index); byte[] data;
             // JPEG data is written byte for byte, so it must start with SOI (FF D8) and end with
             // EOI (FF D9) before the segment check.
-            if(jpeg){ var raw=image.RawMemory; data=raw.ToArray(); if(data.Length<4||data[0]!=0xff||data[1]!=0xd8||data[^2]!=0xff||data[^1]!=0xd9) throw Unsupported(page.Number,index); ValidateJpeg(data,image,page.Number,index); }
+            if(jpeg){ data=image.RawMemory.ToArray(); if(data.Length<4||data[0]!=0xff||data[1]!=0xd8||data[^2]!=0xff||data[^1]!=0xd9) throw Unsupported(page.Number,index); ValidateJpeg(data,image,page.Number,index); }
             else if(!image.TryGetPng(out data)) throw Unsupported(page.Number,index);
             // CreateNew makes a clash with an existing file fail rather than overwrite it, and
             // Flush(true) forces the data to disk before the next image.
