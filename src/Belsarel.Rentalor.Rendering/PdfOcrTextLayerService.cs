@@ -18,14 +18,14 @@ public sealed class PdfOcrTextLayerService
         // Both size limits are checked before the reads, which keeps the int casts below in range.
         if(sourceLease.Stream.Length is<=0 or>200L*1024*1024||ocrLease.Stream.Length is<=0 or>200L*1024*1024)throw new UserOperationException("A PDF és az OCR eredménye külön-külön legfeljebb 200 MB lehet.");
         var ocrBytes=new byte[(int)ocrLease.Stream.Length];await ocrLease.Stream.ReadExactlyAsync(ocrBytes,token).ConfigureAwait(false);
-        byte[] contentStream=await PdfContentEditor.ExtractHiddenTextAsync(ocrBytes,token).ConfigureAwait(false);
+        byte[] layerBytes=await PdfContentEditor.ExtractHiddenTextAsync(ocrBytes,token).ConfigureAwait(false);
         using var original=PdfReader.Open(sourceLease.Stream,PdfDocumentOpenMode.Modify);
         PdfStudioProcessor.ValidateSource(original);
-        using var layerStream=new MemoryStream(contentStream,false);
+        using var layerStream=new MemoryStream(layerBytes,false);
         using var layerDocument=PdfReader.Open(layerStream,PdfDocumentOpenMode.Import);
         // The form gets its own stream over the same bytes, separate from the one the import
         // reader uses.
-        using var formStream=new MemoryStream(contentStream,false);
+        using var formStream=new MemoryStream(layerBytes,false);
         using var form=XPdfForm.FromStream(formStream);
         if(original.PageCount!=layerDocument.PageCount)throw new UserOperationException("Az OCR és az eredeti PDF oldalszáma eltér.");
         // Az OCR-leírókat csak ott töltjük át, ahol az eredeti lap nem tartalmaz kereshető szöveget.
@@ -57,11 +57,11 @@ public sealed class PdfOcrTextLayerService
             // file that already existed.
             using(var output=new FileStream(outputPath,FileMode.CreateNew,FileAccess.ReadWrite,FileShare.None)){outputCreated=true;original.Save(output,false);output.Flush(flushToDisk:true);}
             token.ThrowIfCancellationRequested();
-            using var checklist=PdfReader.Open(outputPath,PdfDocumentOpenMode.Import);
-            if(checklist.PageCount!=pageCount)throw new UserOperationException("Az OCR PDF ellenőrzése sikertelen.");
+            using var verification=PdfReader.Open(outputPath,PdfDocumentOpenMode.Import);
+            if(verification.PageCount!=pageCount)throw new UserOperationException("Az OCR PDF ellenőrzése sikertelen.");
             // Each page must keep the same number of /Annots entries, otherwise the output is
             // deleted.
-            for(int index=0;index<pageCount;index++)if(annotationCounts[index]!=(checklist.Pages[index].Elements.GetArray("/Annots")?.Elements.Count??0))throw new UserOperationException("Az OCR PDF megjegyzései nem maradtak meg.");
+            for(int index=0;index<pageCount;index++)if(annotationCounts[index]!=(verification.Pages[index].Elements.GetArray("/Annots")?.Elements.Count??0))throw new UserOperationException("Az OCR PDF megjegyzései nem maradtak meg.");
             token.ThrowIfCancellationRequested();
         }
         catch { if(outputCreated)File.Delete(outputPath);throw; }

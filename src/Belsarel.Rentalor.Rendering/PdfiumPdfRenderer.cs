@@ -125,8 +125,8 @@ public sealed class PdfiumPdfRenderer
         byte[] bytes=new byte[checked((int)source.Length)];
         await source.ReadExactlyAsync(bytes,token).ConfigureAwait(false);
         int expectedPages;
-        using(MemoryStream trustedStudio=new(bytes,false))
-        using(var estimator=PdfReader.Open(trustedStudio,PdfDocumentOpenMode.Import))
+        using(MemoryStream input=new(bytes,false))
+        using(var estimator=PdfReader.Open(input,PdfDocumentOpenMode.Import))
         {
             // Page count and source checks use a managed parser before any native work. Studio
             // sources must have exactly one page.
@@ -153,15 +153,15 @@ public sealed class PdfiumPdfRenderer
                 {
                     // Subtracting 0.001 before Ceiling keeps float noise from adding a pixel. A
                     // 612-point width at 150 DPI is exactly 1275, not 1276.
-                    double wd=Math.Ceiling(fpdfview.FPDF_GetPageWidth(page)*options.Dpi/72.0-0.001),hg=Math.Ceiling(fpdfview.FPDF_GetPageHeight(page)*options.Dpi/72.0-0.001);
+                    double width=Math.Ceiling(fpdfview.FPDF_GetPageWidth(page)*options.Dpi/72.0-0.001),height=Math.Ceiling(fpdfview.FPDF_GetPageHeight(page)*options.Dpi/72.0-0.001);
                     // Page area is capped at 40 megapixels, so the area is an exact integer in a
                     // double and fits the int casts below.
-                    if(!double.IsFinite(wd)||!double.IsFinite(hg)||wd<1||hg<1||wd>40000000||hg>40000000||wd*hg>40000000)
+                    if(!double.IsFinite(width)||!double.IsFinite(height)||width<1||height<1||width>40000000||height>40000000||width*height>40000000)
                         throw new UserOperationException("Egy oldalkép legfeljebb 40 megapixel lehet. Csökkentse a DPI értékét.");
                     // Sizes for every page are checked before any file is written, so going over
                     // the 200-megapixel total leaves no partial output.
-                    totalPixels+=(long)(wd*hg);if(totalPixels>200_000_000L)throw new UserOperationException("Egy feladatban összesen legfeljebb 200 megapixel készíthető. Bontsa kisebb részekre a PDF-et vagy csökkentse a DPI-t.");
-                    sizes[index]=((int)wd,(int)hg);
+                    totalPixels+=(long)(width*height);if(totalPixels>200_000_000L)throw new UserOperationException("Egy feladatban összesen legfeljebb 200 megapixel készíthető. Bontsa kisebb részekre a PDF-et vagy csökkentse a DPI-t.");
+                    sizes[index]=((int)width,(int)height);
                 }
                 finally{fpdfview.FPDF_ClosePage(page);}
             }
