@@ -151,12 +151,12 @@ public sealed class OnlineCompositionService(string ytDlpExecutablePath, string 
         var videoMetadata = await initialDownloader.InspectAsync(videoUrl, token).ConfigureAwait(false);
         // When both URLs are the same, the page is inspected only once.
         var audioMetadata = audioUrl == videoUrl ? videoMetadata : await initialDownloader.InspectAsync(audioUrl, token).ConfigureAwait(false);
-        var video = Select(videoMetadata, request.VideoFormatId, true, request.MaximumHeight);
+        var videoFormat = Select(videoMetadata, request.VideoFormatId, true, request.MaximumHeight);
         var audioFormat = Select(audioMetadata, request.AudioFormatId, false, request.MaximumHeight);
         // Written as firstSize > Max - secondSize rather than firstSize + secondSize > Max so the
         // check cannot overflow. Formats with no advertised size skip this check and rely on the
         // download-time limits.
-        if (video.FileSizeBytes is { } firstSize && audioFormat.FileSizeBytes is { } secondSize && firstSize > MaximumCombinedBytes - secondSize) {
+        if (videoFormat.FileSizeBytes is { } firstSize && audioFormat.FileSizeBytes is { } secondSize && firstSize > MaximumCombinedBytes - secondSize) {
             throw new UserOperationException("A felkínált sávok együtt meghaladják az 1 GiB korlátot.");
         }
         // The temporary folder sits beside the output under a unique name, and the finally block
@@ -164,7 +164,7 @@ public sealed class OnlineCompositionService(string ytDlpExecutablePath, string 
         var directory = Path.Combine(parent, ".online-compose-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(directory);
         try {
-            var videoPath = Path.Combine(directory, "video." + video.Extension);
+            var videoPath = Path.Combine(directory, "video." + videoFormat.Extension);
             var audioPath = Path.Combine(directory, "audio." + audioFormat.Extension);
             var videoResult = await initialDownloader.DownloadInspectedAsync(videoUrl, videoPath,
                 new OnlineDownloadOptions(request.VideoFormatId, request.MaximumHeight, false, true, false), videoMetadata,
@@ -186,14 +186,13 @@ public sealed class OnlineCompositionService(string ytDlpExecutablePath, string 
             using var videoInput = new FileStream(videoPath, FileMode.Open, FileAccess.Read, FileShare.Read);
             using var audioInput = new FileStream(audioPath, FileMode.Open, FileAccess.Read, FileShare.Read);
             var (videoInfo, extraAudio) = await Inspect(videoPath, token).ConfigureAwait(false);
-            var (extraVideo, audioInfo) = await Inspect(audioPath, token).ConfigureAwait(false);
+            var (extraVideo, audio) = await Inspect(audioPath, token).ConfigureAwait(false);
             // The files are re-checked after download, so the metadata alone is never trusted. The
             // video file must hold only video within the height limit, and the audio file must
             // hold only audio.
-            if (videoInfo is not { Width: > 0 } readVideo || extraAudio is not null || audioInfo is null || extraVideo is not null || videoInfo.Height > request.MaximumHeight) {
+            if (videoInfo is not { Width: > 0 } readVideo || extraAudio is not null || audio is null || extraVideo is not null || videoInfo.Height > request.MaximumHeight) {
                 throw new UserOperationException("A letöltött fájlok tényleges sávjai eltérnek a választott önálló videó- és hangtípustól.");
             }
-            var audio = audioInfo;
             CheckContainer(request.Container, readVideo, audio);
             // Tracks that differ by more than 0.25 s are refused, because the mux copies streams
             // and never trims or pads them.
