@@ -57,9 +57,9 @@ internal static class PdfPreservingOperations
             throw new UserOperationException("A célméret 1 KB és 200 MB között lehet.");
         }
         // A source already at or under the target is copied byte for byte instead of re-saved.
-        var setLength = toolId == "pdf.compress_target" && lease.Stream.Length <= options.TargetSizeBytes;
+        var fitsTarget = toolId == "pdf.compress_target" && lease.Stream.Length <= options.TargetSizeBytes;
         using var candidate = new MemoryStream();
-        if (setLength)
+        if (fitsTarget)
         {
             lease.Stream.Position = 0;
             await lease.Stream.CopyToAsync(candidate, token).ConfigureAwait(false);

@@ -222,9 +222,9 @@ public sealed class PdfSharpProcessor() : IDocumentProcessor, IPdfEngine, IToolE
             if (toolId == "pdf.split")
             {
                 var parts = PdfPageSelection.Split(options, pageCount);
-                // totalParts counts pages across all parts, so progress advances per page rather
+                // totalPages counts pages across all parts, so progress advances per page rather
                 // than per part.
-                var totalParts = parts.Sum(part => part.Length);
+                var totalPages = parts.Sum(part => part.Length);
                 for (var partIndex = 0; partIndex < parts.Count; partIndex++)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
@@ -233,7 +233,7 @@ public sealed class PdfSharpProcessor() : IDocumentProcessor, IPdfEngine, IToolE
                     {
                         cancellationToken.ThrowIfCancellationRequested();
                         part.AddPage(documents[0].Pages[index]);
-                        progress(20.0 + 55.0 * ++processed / totalParts);
+                        progress(20.0 + 55.0 * ++processed / totalPages);
                     }
                     // The four-digit zero padding keeps file names in page order when sorted
                     // alphabetically, up to 9999 parts.
@@ -469,7 +469,7 @@ public sealed class PdfSharpProcessor() : IDocumentProcessor, IPdfEngine, IToolE
         var height = page.Height.Point;
         if (toolId is "pdf.number")
         {
-            var stampFont = new XFont("BelsarelStampSegoe", 10, XFontStyleEx.Regular);
+            var stampFont = new XFont(StampFont.Family, 10, XFontStyleEx.Regular);
             // Draws the number in an 18 pt high band whose top is 28 pt above the bottom edge.
             graphics.DrawString((options.NumberStart + index).ToString(CultureInfo.InvariantCulture), stampFont,
                 XBrushes.Black, new XRect(0, height - 28, width, 18), XStringFormats.Center);
@@ -477,13 +477,13 @@ public sealed class PdfSharpProcessor() : IDocumentProcessor, IPdfEngine, IToolE
         else
         {
             var text = options.WatermarkText.Trim();
-            var font = new XFont("BelsarelStampSegoe", 48, XFontStyleEx.Regular);
+            var font = new XFont(StampFont.Family, 48, XFontStyleEx.Regular);
             var size = graphics.MeasureString(text, font).Width;
             // The watermark width is capped at 80% of the shorter page side. For example, on 595 ×
             // 842 pt with text 952 pt wide at size 48: 476 / 952 × 48 = 24 pt. It never exceeds 48
             // pt.
             var scaled = Math.Min(48, Math.Min(width, height) * 0.8 / Math.Max(size, 1) * 48);
-            font = new XFont("BelsarelStampSegoe", scaled, XFontStyleEx.Regular);
+            font = new XFont(StampFont.Family, scaled, XFontStyleEx.Regular);
             graphics.TranslateTransform(width / 2, height / 2);
             // The rotation is applied around the page centre because of the translate before it.
             graphics.RotateTransform(-35);

@@ -12,7 +12,7 @@ internal static class PdfStudioTags
 	private static readonly HashSet<string> RootKeys = new(StringComparer.Ordinal)
 	{ "/Type", "/K", "/ParentTree", "/ParentTreeNextKey", "/RoleMap", "/ClassMap" };
 	/// <summary>
-	/// Allowed element keys; this set is not consulted by the code shown.
+	/// Allowed element keys; this set is not consulted anywhere in this class.
 	/// </summary>
 	private static readonly HashSet<string> ElementKeys = new(StringComparer.Ordinal)
 	{ "/Type", "/S", "/P", "/Pg", "/K", "/A", "/C", "/R", "/T", "/Lang", "/Alt", "/E", "/ActualText" };
